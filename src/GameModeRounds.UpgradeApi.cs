@@ -6,6 +6,11 @@ using UpgradeCore;
 namespace GameModeRounds;
 
 /// <summary>
+/// Declared in the order of the draft weight table, most to least common.
+/// </summary>
+public enum GameModeRoundsRarity { Common, Uncommon, Rare, Epic, Legendary }
+
+/// <summary>
 /// Entry point for other mods to register upgrade rarities and read acquisition order.
 /// </summary>
 public static class GameModeRoundsUpgradeApi {

@@ -10,6 +10,11 @@ using UpgradeCore;
 
 namespace GameModeRounds;
 
+/// <summary>
+/// What the countdown leads into; None is the default. It travels as one byte.
+/// </summary>
+internal enum RoundCountdownTarget : byte { None, Playing, UpgradeDraft }
+
 internal static class LobbyNetwork
 {
     private const int MaximumPlayers = 4;

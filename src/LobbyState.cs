@@ -14,8 +14,8 @@ namespace GameModeRounds
         string Name,
         bool Ready,
         LobbyAppearance Appearance,
-        int Score,
-        AuraState[] Auras);
+        int Score = 0,
+        AuraState[] Auras = null);
 
     // Client -> server. ClientId is NOT carried: the connection is the identity.
     internal readonly record struct LobbyJoinRequest(string Name, LobbyAppearance Appearance) : IBroadcast;

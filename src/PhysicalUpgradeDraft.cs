@@ -9,7 +9,6 @@ using System.Text.RegularExpressions;
 using UnityEngine;
 using UnityEngine.Rendering;
 using UnityEngine.SceneManagement;
-using UpgradeCore = LanvoRo.UpgradeCore;
 
 namespace GameModeRounds;
 

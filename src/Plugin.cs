@@ -9,6 +9,11 @@ using UnityEngine;
 namespace GameModeRounds;
 
 /// <summary>
+/// The plug-in id, a constant so that constant expressions can use it.
+/// </summary>
+internal static class Metadata { public const string Guid = Plugin.Id; }
+
+/// <summary>
 /// Soft dependencies order loading after those plugins when they are present and do not stop
 /// loading when they are absent.
 /// </summary>
@@ -118,7 +123,7 @@ public class Plugin : BaseUnityPlugin
             ModeId, "Rounds", 30, GameModeStartupPolicy.RequiresLobbyConfirmation));
 
         // All patches share the Harmony id ModeId.
-        Harmony.CreateAndPatchAll(typeof(Plugin).Assembly, ModeId);
+        new Harmony(ModeId).PatchAll(typeof(Plugin).Assembly);
         // The mode may already be active at load; this catches up.
         RefreshModeState();
         Log.LogInfo($"Plugin {Name} is loaded!");

@@ -1,6 +1,5 @@
 using FishNet.Object;
 using HarmonyLib;
-using HarmonyLib.Tools;
 using UnityEngine;
 using UnityEngine.UI;
 

@@ -3,6 +3,11 @@ using System;
 namespace GameModeRounds
 {
     /// <summary>
+    /// Inactive is the default, so a fresh RoundSession is inactive. It travels as one byte.
+    /// </summary>
+    internal enum RoundPhase : byte { Inactive, Lobby, GameReady, Countdown, Playing, UpgradeDraft, Results }
+
+    /// <summary>
     /// Holds only the current match phase. The setters never check the previous phase, so any
     /// transition is accepted.
     /// </summary>

@@ -2,6 +2,11 @@ using FishNet.Broadcast;
 using UnityEngine;
 namespace GameModeRounds
 {
+    /// <summary>
+    /// Sent as one byte; Clamped keeps only these three bits.
+    /// </summary>
+    [System.Flags]
+    internal enum RoundProjectileFlags : byte { None = 0, Homing = 1, Big = 2, TargetAfterBounce = 4 }
     internal readonly record struct RoundShotBroadcast(
         int OwnerObjectId,
         uint FirstProjectileId,
