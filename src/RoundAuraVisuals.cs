@@ -116,7 +116,7 @@ sealed class RoundAuraVisuals : MonoBehaviour
         // The radius becomes the transform scale, so zero, negative, NaN and infinite values are
         // rejected.
         if (state.Radius <= 0f || float.IsNaN(state.Radius) || float.IsInfinity(state.Radius)) return false;
-        if (!UpgradeApi.Catalog.TryGet(state.UpgradeId, out var definition)) return false;
+        if (!UpgradeCore.UpgradeApi.Catalog.TryGet(state.UpgradeId, out var definition)) return false;
         if (!_auras.TryGetValue(state.UpgradeId, out var aura))
         {
             // Auras are keyed by upgrade id, and each is logged only when first created.

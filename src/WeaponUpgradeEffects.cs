@@ -35,7 +35,7 @@ namespace GameModeRounds
         /// </summary>
         internal static void Refill(Weapon weapon)
         {
-            if (!weapon || weapon.Melee) return;
+            if (!weapon || weapon.Melee || Maximum(Resolve(weapon), "reloadOnDamage") <= 0f) return;
             weapon.Ammo = weapon.Info.MaxAmmo;
             weapon.IsReloading = false;
         }

@@ -112,7 +112,7 @@ namespace FishNet.Managing
         {
             var connection = new NetworkConnection(_nextClientId++) { IsAuthenticated = true };
             Clients[connection.ClientId] = connection;
-            OnRemoteConnectionState?.Invoke(connection, new RemoteConnectionStateArgs(RemoteConnectionState.Started, connection.ClientId));
+            OnRemoteConnectionState?.Invoke(connection, new RemoteConnectionStateArgs(RemoteConnectionState.Started));
             return connection;
         }
 
@@ -120,7 +120,7 @@ namespace FishNet.Managing
         public void Kick(NetworkConnection connection)
         {
             if (!Clients.Remove(connection.ClientId)) return;
-            OnRemoteConnectionState?.Invoke(connection, new RemoteConnectionStateArgs(RemoteConnectionState.Stopped, connection.ClientId));
+            OnRemoteConnectionState?.Invoke(connection, new RemoteConnectionStateArgs(RemoteConnectionState.Stopped));
             connection._removed = true;
             connection.IsAuthenticated = false;
             connection.Inbox.Clear();

@@ -71,8 +71,7 @@ namespace FishNet.Serializing
             {
                 if (i == largest) continue;
                 var normalized = length > 0f ? q[i] * sign / length : 0f;
-                var scaled = (normalized * Reader.Sqrt2 + 1f) * 0.5f * 1023f;
-                packed = packed << 10 | (uint)Math.Clamp(MathF.Round(scaled), 0f, 1023f);
+                packed = packed << 10 | (uint)(Math.Clamp(MathF.Round(normalized * Reader.Sqrt2 * 511f), -511f, 511f) + 511f);
             }
             WriteUInt32(packed);
         }
@@ -122,7 +121,7 @@ namespace FishNet.Serializing
             for (int i = 3, shift = 0; i >= 0; i--)
             {
                 if (i == largest) continue;
-                q[i] = ((packed >> shift & 1023u) / 1023f * 2f - 1f) / Sqrt2;
+                q[i] = ((int)(packed >> shift & 1023u) - 511) / 511f / Sqrt2;
                 sum += q[i] * q[i];
                 shift += 10;
             }

@@ -14,14 +14,9 @@ namespace FishNet.Transporting
 
     public readonly struct RemoteConnectionStateArgs
     {
-        public RemoteConnectionStateArgs(RemoteConnectionState connectionState, int connectionId)
-        {
-            ConnectionState = connectionState;
-            ConnectionId = connectionId;
-        }
+        public RemoteConnectionStateArgs(RemoteConnectionState connectionState) { ConnectionState = connectionState; }
 
         public RemoteConnectionState ConnectionState { get; }
-        public int ConnectionId { get; }
     }
 }
 

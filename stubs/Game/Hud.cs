@@ -17,13 +17,11 @@ public class PlayerUI : MonoBehaviour
 
     private void Awake() => Instance = this;
 
-    public static void SetLookAtText(string text)
+    public static void ForceHideLookAtText()
     {
-        Instance._lookAtText.text = text;
-        Instance._lookAtText.gameObject.SetActive(!string.IsNullOrEmpty(text));
+        Instance._lookAtText.text = string.Empty;
+        Instance._lookAtText.gameObject.SetActive(false);
     }
-
-    public static void ForceHideLookAtText() => SetLookAtText(string.Empty);
 
     public static void AddDamageNumber(Vector3 position, int damage, bool killed) => Instance._onHitUI.AddDamageNumber(position, damage, killed);
 
@@ -112,16 +110,24 @@ public static class LeanTween
 
 public class TutorialManager : MonoBehaviour
 {
+    public const float ShowSeconds = 5f;
     public static TutorialManager Instance;
     public TextMeshProUGUI _tutorialText;
+    private float _hideAt;
 
     private void Awake() => Instance = this;
+
+    private void Update()
+    {
+        if (_tutorialText.gameObject.activeSelf && Time.time >= _hideAt) _tutorialText.gameObject.SetActive(false);
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void AddTutorial(string tutorial)
     {
         _tutorialText.text = tutorial;
         _tutorialText.gameObject.SetActive(true);
+        _hideAt = Time.time + ShowSeconds;
     }
 }
 
@@ -130,8 +136,14 @@ public class PlayerTutorial : MonoBehaviour
     public static PlayerTutorial Instance;
     public TextMeshProUGUI _tutorialText;
     private readonly Queue<string> _pending = new Queue<string>();
+    private float _nextAt;
 
     private void Awake() => Instance = this;
+
+    private void Update()
+    {
+        if (_tutorialText.gameObject.activeSelf && Time.time >= _nextAt) ShowNext();
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void AddTutorial(string tutorial)
@@ -140,11 +152,12 @@ public class PlayerTutorial : MonoBehaviour
         if (!_tutorialText.gameObject.activeSelf) ShowNext();
     }
 
-    public void ShowNext()
+    private void ShowNext()
     {
         bool any = _pending.Count > 0;
         _tutorialText.text = any ? _pending.Dequeue() : string.Empty;
         _tutorialText.gameObject.SetActive(any);
+        _nextAt = Time.time + TutorialManager.ShowSeconds;
     }
 
     public void SkipTutorial()

@@ -1,11 +1,10 @@
 // Stand-in for the game's items and weapons (no game here): item registry, holders, ammo, firing.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
-using FishNet.Object;
 using UnityEngine;
 using UnityEngine.InputSystem;
 
-public enum DamageType { Default, Projectile, Melee, Fall }
+public enum DamageType { Default, Projectile, Melee }
 
 public class Interactable : MonoBehaviour
 {
@@ -23,10 +22,13 @@ public class Item : Interactable
 
     public string GetName() => ItemName;
 
-    public void SetSyncedHolder(Player holder, bool keepPosition)
+    public void SetSyncedHolder(Player holder, bool dropped)
     {
+        Player previous = Holder;
         Holder = holder;
-        if (!holder && !keepPosition && Server.Instance) transform.SetParent(Server.Instance.DynamicObjectsHolder, true);
+        if (holder || !dropped || !previous) return;
+        gameObject.SetActive(true);
+        transform.position = previous.CamObject.position + previous.CamObject.forward;
     }
 
     public void DestroyItem(float delay, byte slot)
@@ -41,7 +43,7 @@ public class Item : Interactable
     public virtual void PrimaryInput(InputAction.CallbackContext context) { }
     public virtual void PrimaryInputCancel(InputAction.CallbackContext context) { }
 
-    protected virtual void LateUpdate()
+    void LateUpdate()
     {
         if (!Holder || IsDestroying) return;
         Transform cam = Holder.CamObject;
@@ -49,6 +51,7 @@ public class Item : Interactable
     }
 }
 
+[System.Serializable]
 public class WeaponInfo
 {
     public Weapon Weapon;
@@ -117,7 +120,7 @@ public class Weapon : Item
         ShootEffects(false);
         if (Melee)
         {
-            foreach (RaycastHit hit in GamePhysics.CastAll(cam.position, 0f, cam.forward, Info.MeleeRange, GamePhysics.AllLayers, QueryTriggerInteraction.Ignore))
+            foreach (RaycastHit hit in Physics.RaycastAll(cam.position, cam.forward, Info.MeleeRange, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore))
             {
                 Player target = hit.collider.GetComponentInParent<Player>();
                 if (!target || target == Holder) continue;
@@ -186,7 +189,7 @@ public static class GameInfo
         holder.SetActive(false);
         Object.DontDestroyOnLoad(holder);
         AddWeapon(holder, 1, "Pistol", false, new WeaponInfo { Damage = 25, MaxAmmo = 12, ReloadTime = 1.2f, AttackInterval = 0.25f, Spread = 0.5f });
-        AddWeapon(holder, 2, "Shotgun", false, new WeaponInfo { ProjectileType = 1, Damage = 12, BulletsPerShot = 8, MaxAmmo = 6, ReloadTime = 2f, AttackInterval = 0.8f, Spread = 6f, ProjectileSpeed = 300f });
+        AddWeapon(holder, 2, "Shotgun", false, new WeaponInfo { ProjectileType = 1, Damage = 40, BulletsPerShot = 6, MaxAmmo = 6, ReloadTime = 2f, AttackInterval = 0.8f, Spread = 6f, ProjectileSpeed = 300f });
         AddWeapon(holder, 3, "Assault Rifle", false, new WeaponInfo { Damage = 18, MaxAmmo = 30, ReloadTime = 1.8f, AttackInterval = 0.1f, Spread = 1.5f, FullAuto = true });
         AddWeapon(holder, 4, "SMG", false, new WeaponInfo { Damage = 12, MaxAmmo = 35, ReloadTime = 1.5f, AttackInterval = 0.07f, Spread = 3f, FullAuto = true });
         AddWeapon(holder, 5, "Sniper", false, new WeaponInfo { Damage = 80, MaxAmmo = 5, ReloadTime = 2.5f, AttackInterval = 1.2f, ProjectileSpeed = 800f, BulletForce = 15f });

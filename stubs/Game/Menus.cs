@@ -1,6 +1,6 @@
 // Stand-in for the game's menu classes (main menu, new-game panel, pause menu, weapon inspect card, menu boat, skins, Steam lobby, save).
-using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using TMPro;
 using UnityEngine;
@@ -11,20 +11,20 @@ public class ButtonManager : MonoBehaviour
     public GameObject _createDefaultDifficultyText;
     public Button _createServerButton;
     public Toggle _friendlyFireToggle;
-    public GameObject _newGamePanel;
+    public GameObject _newGameScreen;
 
     public void NewGameButton()
     {
         CanvasManager canvas = FindAnyObjectByType<CanvasManager>();
         if (canvas) canvas.ShowMainButtons(false);
-        _newGamePanel.SetActive(true);
+        _newGameScreen.SetActive(true);
     }
 
     public void MainMenuButton()
     {
         PauseManager.TogglePause(false);
-        foreach (Player player in FindObjectsOfType<Player>()) Destroy(player.gameObject);
-        if (_newGamePanel) _newGamePanel.SetActive(false);
+        foreach (Player player in PlayerManager.Players.ToArray()) StandInGame.DespawnPlayer(player);
+        _newGameScreen.SetActive(false);
         MainMenuManager.EnterMenu();
     }
 }
@@ -90,6 +90,7 @@ public class MainMenuManager : MonoBehaviour
             canvas._mainMenuCanvas.gameObject.SetActive(to);
             canvas.ShowMainButtons(to);
         }
+        if (PlayerUI.Instance) PlayerUI.Instance.gameObject.SetActive(!to);
         if (to) PlayerThinking.Close();
         PlayerCamera.ToggleMouse(to || PauseManager.IsPaused);
     }
@@ -130,11 +131,11 @@ public class OnlineIslandManager : FishNet.Object.NetworkBehaviour
 
 public static class LocalSkin
 {
-    public static Color LocalSkinColor = new Color(1f, 0.8f, 0.6f, 1f);
-    public static Color LocalOutfitColor = Color.blue, LocalOutfitColor2 = Color.white, LocalOutfitColor3 = Color.black;
-    public static Color LocalHatColor = Color.red, LocalHatColor2 = Color.white, LocalHatColor3 = Color.black;
-    public static Color LocalAccessoryColor = Color.yellow, LocalAccessoryColor2 = Color.white, LocalAccessoryColor3 = Color.black;
-    public static int LocalHatIndex, LocalOutfitIndex, LocalAccessoryIndex;
+    public static Vector3 LocalSkinColor = new Vector3(1f, 0.8f, 0.6f);
+    public static Vector3 LocalOutfitColor = new Vector3(0.2f, 0.3f, 0.8f), LocalOutfitColor2 = Vector3.one, LocalOutfitColor3 = Vector3.zero;
+    public static Vector3 LocalHatColor = new Vector3(0.8f, 0.2f, 0.2f), LocalHatColor2 = Vector3.one, LocalHatColor3 = Vector3.zero;
+    public static Vector3 LocalAccessoryColor = new Vector3(0.9f, 0.8f, 0.1f), LocalAccessoryColor2 = Vector3.one, LocalAccessoryColor3 = Vector3.zero;
+    public static byte LocalHatIndex, LocalOutfitIndex, LocalAccessoryIndex;
     public static bool IsBean;
 }
 
@@ -149,12 +150,12 @@ public static class SkinManager
 
 public static class ShaderManager
 {
-    public static void SetPlayerColors(Renderer renderer, Color skin, Color color1, Color color2, Color color3)
+    public static void SetPlayerColors(Renderer renderer, Vector3 skin, Vector3 color1, Vector3 color2, Vector3 color3)
     {
         Material material = renderer.material;
-        material.SetColor("_SkinColor", skin);
-        material.SetColor("_Color1", color1);
-        material.SetColor("_Color2", color2);
-        material.SetColor("_Color3", color3);
+        material.SetColor("_SkinColor", new Color(skin.x, skin.y, skin.z));
+        material.SetColor("_Color1", new Color(color1.x, color1.y, color1.z));
+        material.SetColor("_Color2", new Color(color2.x, color2.y, color2.z));
+        material.SetColor("_Color3", new Color(color3.x, color3.y, color3.z));
     }
 }

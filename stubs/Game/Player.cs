@@ -20,16 +20,15 @@ public class Player : NetworkBehaviour
     public OtherPlayer Other;
     public bool IsAfk;
     public bool AfkFromPause;
-    public bool _blockInputs;
     public float Yaw;
-    public float Pitch;
+    float _pitch;
 
     public static Player LocalPlayer
     {
         get
         {
             foreach (Player player in PlayerManager.Players)
-                if (player && !player.IsDeinitializing && player.Owner != null && player.Owner.IsLocalClient) return player;
+                if (player && !player.IsDeinitializing && player.Owner.IsLocalClient) return player;
             return null;
         }
     }
@@ -37,10 +36,10 @@ public class Player : NetworkBehaviour
     public bool BlockInputs
     {
         [MethodImpl(MethodImplOptions.NoInlining)]
-        get => _blockInputs || PauseManager.IsPaused || PlayerThinking.IsThinking;
+        get => PauseManager.IsPaused || PlayerThinking.IsThinking;
     }
 
-    public Camera CurCam => Dying.IsDead && DeathCam ? DeathCam._deathCam : Camera;
+    public Camera CurCam => Dying.IsDead ? DeathCam._deathCam : Camera;
 
     public Quaternion CurPlayerRot => Quaternion.Euler(0f, Yaw, 0f);
 
@@ -48,9 +47,9 @@ public class Player : NetworkBehaviour
     {
         Vector3 dir = point - CamObject.position;
         Yaw = Mathf.Atan2(dir.x, dir.z) * Mathf.Rad2Deg;
-        Pitch = Mathf.Clamp(-Mathf.Atan2(dir.y, new Vector2(dir.x, dir.z).magnitude) * Mathf.Rad2Deg, -89f, 89f);
+        _pitch = Mathf.Clamp(-Mathf.Atan2(dir.y, new Vector2(dir.x, dir.z).magnitude) * Mathf.Rad2Deg, -89f, 89f);
         Transform.rotation = CurPlayerRot;
-        CamObject.localRotation = Quaternion.Euler(Pitch, 0f, 0f);
+        CamObject.localRotation = Quaternion.Euler(_pitch, 0f, 0f);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -72,6 +71,16 @@ public class Player : NetworkBehaviour
         PlayerManager.Players.Remove(this);
     }
 
+    void Update()
+    {
+        if (Owner.IsLocalClient) IsAfk = AfkFromPause = PauseManager.IsPaused;
+    }
+
+    void LateUpdate()
+    {
+        if (Camera && Camera.enabled) Camera.transform.SetLocalPositionAndRotation(Vector3.zero, Quaternion.identity);
+    }
+
     void OnDestroy() => PlayerManager.Players.Remove(this);
 }
 
@@ -90,9 +99,8 @@ public class OtherPlayer : MonoBehaviour
 
     void LateUpdate()
     {
-        if (!_player || _player.Owner == null) return;
         Transform canvas = _player.Body._nameTextCanvasHolder;
-        bool show = !_player.Owner.IsLocalClient && !_player.Dying.IsDead;
+        bool show = !_player.Owner.IsLocalClient;
         if (canvas.gameObject.activeSelf != show) canvas.gameObject.SetActive(show);
         Player local = Player.LocalPlayer;
         Camera cam = local ? local.CurCam : null;

@@ -76,7 +76,7 @@ public class PlayerHolding : NetworkBehaviour
         {
             Transform cam = _player.CamObject;
             float nearest = float.MaxValue;
-            foreach (RaycastHit hit in GamePhysics.CastAll(cam.position, 0f, cam.forward, _reach, GamePhysics.AllLayers, QueryTriggerInteraction.Collide))
+            foreach (RaycastHit hit in Physics.RaycastAll(cam.position, cam.forward, _reach, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Collide))
             {
                 Interactable found = hit.collider.GetComponentInParent<Interactable>();
                 if (!found || hit.distance >= nearest || found is Item { Holder: not null }) continue;

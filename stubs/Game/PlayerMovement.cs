@@ -1,4 +1,4 @@
-// Stand-in for the game's player movement (no game here): walk/sprint/crouch input, move speed, jumping and ground.
+// Stand-in for the game's player movement (no game here): walk/sprint/crouch input, move speed, jumping back to the floor.
 using System.Runtime.CompilerServices;
 using FishNet.Object;
 using UnityEngine;
@@ -20,13 +20,6 @@ public class PlayerMovement : NetworkBehaviour
     public float _floorY;
 
     public Vector2 Input => _moveInput;
-
-    public void SetInput(Vector2 move, bool sprint, bool crouch)
-    {
-        _moveInput = move.sqrMagnitude > 1f ? move.normalized : move;
-        _sprintInput = sprint;
-        _crouchInput = crouch;
-    }
 
     public void SetFloor(float y)
     {
@@ -56,23 +49,13 @@ public class PlayerMovement : NetworkBehaviour
         UpdateMoveSpeed();
         if (_player.Dying.IsDead) return;
         float dt = Time.fixedDeltaTime;
-        Transform root = _player.Transform;
-        Vector3 move = _player.CurPlayerRot * new Vector3(_moveInput.x, 0f, _moveInput.y) * CurrentMoveSpeed;
-        Vector3 position = root.position + move * dt;
-        if (!IsGrounded) VerticalSpeed -= _gravity * dt;
-        float step = VerticalSpeed * dt;
-        float floor = _floorY;
-        if (Physics.Raycast(position + Vector3.up * 0.5f, Vector3.down, out RaycastHit hit, 0.5f + Mathf.Max(0.05f, -step), GameInfo.CanJumpOnLayers, QueryTriggerInteraction.Ignore))
-            floor = hit.point.y;
-        position.y += step;
-        if (position.y <= floor)
+        Vector3 position = _player.Transform.position + _player.CurPlayerRot * new Vector3(_moveInput.x, 0f, _moveInput.y) * (CurrentMoveSpeed * dt);
+        if (!IsGrounded)
         {
-            position.y = floor;
-            VerticalSpeed = 0f;
-            IsGrounded = true;
+            VerticalSpeed -= _gravity * dt;
+            position.y += VerticalSpeed * dt;
+            if (position.y <= _floorY) SetFloor(position.y = _floorY);
         }
-        else if (VerticalSpeed <= 0f && !Physics.Raycast(position + Vector3.up * 0.05f, Vector3.down, 0.1f, GameInfo.CanJumpOnLayers, QueryTriggerInteraction.Ignore) && position.y > _floorY)
-            IsGrounded = false;
-        root.position = position;
+        _player.Transform.position = position;
     }
 }

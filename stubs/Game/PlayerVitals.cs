@@ -14,7 +14,7 @@ public class PlayerVitals : NetworkBehaviour
     public readonly SyncVar<float> _syncedPoison = new SyncVar<float>(0f);
     public readonly SyncVar<float> _syncedFire = new SyncVar<float>(0f);
     public float _invulnerableUntil;
-    public float _invulnerabilityAfterDamage = 0.1f;
+    public float _invulnerabilityAfterDamage = 0.05f;
     public uint _lastTickTakenDamage;
     public uint _lastTickGainedHealth;
     public float _fullnessInterval = 6f;

@@ -9,9 +9,7 @@ public class Projectile
     public uint Id;
     public int TypeId;
     public Player Owner;
-    public WeaponInfo WeaponInfo;
     public bool IsLocal;
-    public bool FromNpc;
     public Vector3 Position;
     public Vector3 PreviousPosition;
     public Vector3 Velocity;
@@ -64,25 +62,23 @@ public class ProjectileManager : MonoBehaviour
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void AddProjectile(Player owner, WeaponInfo weaponInfo, bool isLocal, Vector3 pos, Vector3 velocity, int damageOverride, int forceOverride, bool fromServer, bool fromNpc)
-        => Spawn(owner, weaponInfo, isLocal, pos, velocity, damageOverride, forceOverride, fromNpc);
+        => Spawn(owner, weaponInfo, isLocal, pos, velocity, damageOverride, forceOverride);
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void AddProjectiles(Player owner, WeaponInfo weaponInfo, bool isLocal, Vector3 pos, Vector3[] velocities, int damageOverride, int forceOverride, bool fromServer, bool fromNpc)
     {
         foreach (Vector3 velocity in velocities)
-            Spawn(owner, weaponInfo, isLocal, pos, velocity, damageOverride, forceOverride, fromNpc);
+            Spawn(owner, weaponInfo, isLocal, pos, velocity, damageOverride, forceOverride);
     }
 
-    void Spawn(Player owner, WeaponInfo info, bool isLocal, Vector3 pos, Vector3 velocity, int damageOverride, int forceOverride, bool fromNpc)
+    void Spawn(Player owner, WeaponInfo info, bool isLocal, Vector3 pos, Vector3 velocity, int damageOverride, int forceOverride)
     {
         GetType(info.ProjectileType).Projectiles.Add(new Projectile
         {
             Id = _nextId++,
             TypeId = info.ProjectileType,
             Owner = owner,
-            WeaponInfo = info,
             IsLocal = isLocal,
-            FromNpc = fromNpc,
             Position = pos,
             PreviousPosition = pos,
             Velocity = velocity,
@@ -120,7 +116,7 @@ public class ProjectileManager : MonoBehaviour
         Vector3 path = projectile.Position - projectile.PreviousPosition;
         float distance = path.magnitude;
         if (distance <= 0f) return;
-        RaycastHit[] hits = GamePhysics.CastAll(projectile.PreviousPosition, type.WidthRadius, path / distance, distance, GamePhysics.AllLayers, QueryTriggerInteraction.Ignore);
+        RaycastHit[] hits = Physics.SphereCastAll(projectile.PreviousPosition, type.WidthRadius, path / distance, distance, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore);
         RaycastHit? nearest = null;
         foreach (RaycastHit hit in hits)
         {

@@ -94,14 +94,9 @@ public class Server : NetworkBehaviour
             if (free < 0) return;
         }
         if (previous) previous.Inventory.RemoveItem(item);
-        item.SetSyncedHolder(player, false);
-        if (player)
-        {
-            player.Inventory.AddItem((byte)free, item);
-            player.Inventory.ServerSetSyncedCurSlot(free);
-            return;
-        }
-        item.gameObject.SetActive(true);
-        if (previous) item.transform.position = previous.CamObject.position + previous.CamObject.forward;
+        item.SetSyncedHolder(player, true);
+        if (!player) return;
+        player.Inventory.AddItem((byte)free, item);
+        player.Inventory.ServerSetSyncedCurSlot(free);
     }
 }

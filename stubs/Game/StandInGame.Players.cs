@@ -28,7 +28,7 @@ public static partial class StandInGame
                 SpawnPlayer(connection, SteamNames.TryGetValue(connection.ClientId, out string name) ? name : "Player " + connection.ClientId);
     }
 
-    public static Vector3 SpawnPosition(int clientId) => new Vector3(clientId * 2f, 0f, 0f);
+    static Vector3 SpawnPosition(int clientId) => new Vector3(clientId * 2f, 0f, 0f);
 
     public static Player SpawnPlayer(NetworkConnection conn, string steamName)
     {

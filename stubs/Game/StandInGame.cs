@@ -8,7 +8,7 @@ using UnityEngine.UI;
 
 public static partial class StandInGame
 {
-    public const int JournalLayer = 11;
+    const int JournalLayer = 11;
     static readonly Vector2 Center = new Vector2(0.5f, 0.5f), Top = new Vector2(0.5f, 1f);
     static TMP_FontAsset _font;
     static Sprite _uiSprite;
@@ -26,6 +26,7 @@ public static partial class StandInGame
         Solid("Ground", island.transform, Vector3.zero, new Vector3(20f, 1f, 20f), lit);
         island.SetActive(false);
         Node("OnlineIslandManager", null, Vector3.zero, typeof(OnlineIslandManager)).GetComponent<OnlineIslandManager>()._island = island;
+        BuildGameplay();
         MainMenuManager.EnterMenu();
     }
 
@@ -64,7 +65,8 @@ public static partial class StandInGame
         canvasManager._howToFishTitle = Label("Title", main, "MAIN MENU", Top, new Vector2(0f, -80f), new Vector2(800f, 120f), 72f).gameObject;
         canvasManager._allMainMenuButtons.Add(MakeButton("NewGameButton", main, "NEW GAME", Center, new Vector2(0f, 0f), new Vector2(360f, 64f), buttons.NewGameButton).gameObject);
 
-        RectTransform newGame = Ui("NewGame", main, Center, Center, Vector2.zero, new Vector2(620f, 540f), typeof(CanvasRenderer), typeof(Image));
+        RectTransform newGameScreen = Ui("NewGameScreen", main, Vector2.zero, Vector2.one, Vector2.zero, Vector2.zero);
+        RectTransform newGame = Ui("NewGame", newGameScreen, Center, Center, Vector2.zero, new Vector2(620f, 540f), typeof(CanvasRenderer), typeof(Image));
         newGame.GetComponent<Image>().sprite = _uiSprite;
         RectTransform panel = Ui("Panel", newGame, Vector2.zero, Vector2.one, Vector2.zero, Vector2.zero);
         Label("NewTitle", panel, "NEW GAME", Top, new Vector2(0f, -20f), new Vector2(560f, 60f), 44f);
@@ -76,9 +78,9 @@ public static partial class StandInGame
             typeof(CanvasRenderer), typeof(Image), typeof(Toggle)).GetComponent<Toggle>();
         Ui("Checkmark", buttons._friendlyFireToggle.transform, Vector2.zero, Vector2.one, Vector2.zero, Vector2.zero, typeof(CanvasRenderer), typeof(Image));
         Ui("Space", panel, Top, Top, new Vector2(0f, -300f), new Vector2(560f, 40f));
-        buttons._createServerButton = MakeButton("CreateServerButton", panel, "CREATE SERVER", Top, new Vector2(0f, -450f), new Vector2(360f, 64f), null);
-        buttons._newGamePanel = newGame.gameObject;
-        newGame.gameObject.SetActive(false);
+        buttons._createServerButton = MakeButton("CreateServerButton", panel, "CREATE SERVER", Top, new Vector2(0f, -450f), new Vector2(360f, 64f), StartGameplay);
+        buttons._newGameScreen = newGameScreen.gameObject;
+        newGameScreen.gameObject.SetActive(false);
     }
 
     static void BuildPause()

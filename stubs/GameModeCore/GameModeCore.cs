@@ -32,7 +32,7 @@ namespace GameModeCore
         public static event Action ActiveModeChanged;
         public static event Action ManagedStartupReady;
 
-        public static GameModeDefinition ActiveMode { get; private set; }
+        static GameModeDefinition ActiveMode;
 
         public static bool IsManagedStartupReady =>
             ActiveMode != null && InstanceFinder.IsServerStarted && InstanceFinder.IsClientStarted;

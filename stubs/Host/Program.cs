@@ -39,6 +39,7 @@ namespace Host
             _network.ServerManager.StartConnection();
             _network.ClientManager.StartConnection();
             Connections[_hostName] = _network.ClientManager.Connection;
+            StandInGame.SteamNames[_network.ClientManager.Connection.ClientId] = _hostName;
             Steamworks.SteamFriends.SetPersonaName(_hostName);
             Step(1);
 

@@ -52,9 +52,7 @@ namespace UnityEngine
         }
 
         public string[] GetAllScenePaths() => _scenes.Keys.Select(s => "Assets/Scenes/" + s + ".unity").ToArray();
-        public string[] GetAllAssetNames() => _assets.Keys.ToArray();
         public T LoadAsset<T>(string name) where T : Object => _assets.TryGetValue(name, out var a) ? a as T : null;
-        public Object LoadAsset(string name, Type type) => _assets.TryGetValue(name, out var a) && type.IsInstanceOfType(a) ? a : null;
 
         public void Unload(bool unloadAllLoadedObjects)
         {

@@ -10,13 +10,10 @@ namespace UnityEngine
     public static class Time
     {
         public static float time { get; internal set; }
-        public static float unscaledTime { get; internal set; }
         public static float deltaTime { get; internal set; }
         public static float unscaledDeltaTime { get; internal set; }
         public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float fixedTime { get; internal set; }
         public static float timeScale { get; set; } = 1f;
-        public static float realtimeSinceStartup => unscaledTime;
         public static int frameCount { get; internal set; }
     }
 
@@ -34,7 +31,6 @@ namespace UnityEngine
             Time.unscaledDeltaTime = deltaTime;
             Time.deltaTime = deltaTime * Time.timeScale;
             Time.time += Time.deltaTime;
-            Time.unscaledTime += deltaTime;
             Time.frameCount++;
             Input.BeginFrame();
             float dt = Time.deltaTime;
@@ -42,7 +38,6 @@ namespace UnityEngine
             while (_fixedAccumulator >= Time.fixedDeltaTime && Time.fixedDeltaTime > 0f)
             {
                 _fixedAccumulator -= Time.fixedDeltaTime;
-                Time.fixedTime += Time.fixedDeltaTime;
                 Time.deltaTime = Time.fixedDeltaTime;
                 Run("FixedUpdate");
             }
@@ -109,7 +104,7 @@ namespace UnityEngine
             bool want = active && b._enabled;
             if (want && !b._enabledCalled) { b._enabledCalled = true; Call(b, "OnEnable"); }
             else if (!want && b._enabledCalled) { b._enabledCalled = false; Call(b, "OnDisable"); }
-            if (!active) StopCoroutine(mb, null, null);
+            if (!active) StopCoroutines(mb);
         }
 
         internal static void SyncTree(Transform t)
@@ -121,7 +116,7 @@ namespace UnityEngine
 
         public static Coroutine StartCoroutine(MonoBehaviour owner, IEnumerator routine)
         {
-            var co = new Coroutine { _owner = owner, _root = routine };
+            var co = new Coroutine { _owner = owner };
             co._stack.Push(routine);
             if (!owner.isActiveAndEnabled) { co._done = true; return co; }
             Advance(co);
@@ -129,10 +124,10 @@ namespace UnityEngine
             return co;
         }
 
-        internal static void StopCoroutine(MonoBehaviour owner, Coroutine co, IEnumerator routine)
+        internal static void StopCoroutines(MonoBehaviour owner)
         {
             foreach (var c in _coroutines)
-                if (c._owner == owner && (co == null && routine == null || c == co || c._root == routine)) c._done = true;
+                if (c._owner == owner) c._done = true;
             _coroutines.RemoveAll(c => c._done);
         }
 
@@ -219,7 +214,7 @@ namespace UnityEngine
             {
                 if (mb._enabledCalled) { mb._enabledCalled = false; Call(mb, "OnDisable"); }
                 if (mb._awoken) Call(mb, "OnDestroy");
-                StopCoroutine(mb, null, null);
+                StopCoroutines(mb);
                 _behaviours.Remove(mb);
             }
             c._destroyed = true;

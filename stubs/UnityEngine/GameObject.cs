@@ -94,10 +94,7 @@ namespace UnityEngine
 
         public T GetComponent<T>() => Live().OfType<T>().FirstOrDefault();
         public Component GetComponent(Type type) => Live().FirstOrDefault(type.IsInstanceOfType);
-        public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
         public T[] GetComponents<T>() => Live().OfType<T>().ToArray();
-        public void GetComponents<T>(List<T> results) { results.Clear(); results.AddRange(Live().OfType<T>()); }
-        public Component[] GetComponents(Type type) => Live().Where(type.IsInstanceOfType).ToArray();
 
         internal IEnumerable<GameObject> Tree(bool includeInactive)
         {
@@ -109,15 +106,8 @@ namespace UnityEngine
 
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => Tree(includeInactive).SelectMany(g => g.Live().OfType<T>()).FirstOrDefault();
-        public Component GetComponentInChildren(Type type, bool includeInactive = false) =>
-            Tree(includeInactive).SelectMany(g => g.Live()).FirstOrDefault(type.IsInstanceOfType);
         public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => Tree(includeInactive).SelectMany(g => g.Live().OfType<T>()).ToArray();
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results)
-        {
-            results.Clear();
-            results.AddRange(GetComponentsInChildren<T>(includeInactive));
-        }
 
         internal IEnumerable<GameObject> Ancestry(bool includeInactive)
         {
@@ -126,7 +116,6 @@ namespace UnityEngine
         }
         public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
         public T GetComponentInParent<T>(bool includeInactive) => Ancestry(includeInactive).SelectMany(g => g.Live().OfType<T>()).FirstOrDefault();
-        public T[] GetComponentsInParent<T>(bool includeInactive = false) => Ancestry(includeInactive).SelectMany(g => g.Live().OfType<T>()).ToArray();
 
         public static GameObject Find(string name)
         {
@@ -148,7 +137,5 @@ namespace UnityEngine
             }
             return null;
         }
-        public static GameObject FindWithTag(string tag) => Live<GameObject>().FirstOrDefault(g => g.activeInHierarchy && g.tag == tag);
-        public static GameObject[] FindGameObjectsWithTag(string tag) => Live<GameObject>().Where(g => g.activeInHierarchy && g.tag == tag).ToArray();
     }
 }

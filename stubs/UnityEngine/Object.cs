@@ -19,8 +19,6 @@ namespace UnityEngine
         public Object() { _all.Add(this); }
 
         public virtual string name { get => _name; set => _name = value ?? ""; }
-        public HideFlags hideFlags { get; set; }
-        public int GetInstanceID() => _id;
 
         internal static bool Alive(Object o) => !ReferenceEquals(o, null) && !o._destroyed;
         public static implicit operator bool(Object o) => Alive(o);
@@ -40,10 +38,6 @@ namespace UnityEngine
         public static void Destroy(Object obj, float t)
         {
             if (Alive(obj)) EngineLoop.QueueDestroy(obj, t);
-        }
-        public static void DestroyImmediate(Object obj)
-        {
-            if (Alive(obj)) EngineLoop.DestroyNow(obj);
         }
 
         public static void DontDestroyOnLoad(Object target)
@@ -78,7 +72,6 @@ namespace UnityEngine
             (T)Clone(original, null, true, (position, rotation));
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object =>
             (T)Clone(original, parent, true, (position, rotation));
-        public static Object Instantiate(Object original) => Clone(original, null, false, null);
 
         static Object Clone(Object original, Transform parent, bool worldStays, (Vector3, Quaternion)? pose)
         {
@@ -96,17 +89,10 @@ namespace UnityEngine
             foreach (var pair in map)
                 if (pair.Key is Component sc) CopyFields(sc, (Component)pair.Value, map);
             Transform st = srcGo.transform, rt = root.transform;
-            if (pose.HasValue)
-            {
-                rt.SetParent(parent, false);
-                rt.SetPositionAndRotation(pose.Value.Item1, pose.Value.Item2);
-            }
-            else if (worldStays)
-            {
-                rt.SetParent(parent, false);
-                rt.SetPositionAndRotation(st.position, st.rotation);
-            }
-            else rt.SetParent(parent, false);
+            rt.SetParent(parent, false);
+            if (pose.HasValue) rt.SetPositionAndRotation(pose.Value.Item1, pose.Value.Item2);
+            else if (worldStays) rt.SetPositionAndRotation(st.position, st.rotation);
+            else if (rt is RectTransform) RectTransform.MatchLayout(st, rt);
             EngineLoop.SyncTree(root.transform);
             return map[original];
         }
@@ -199,8 +185,6 @@ namespace UnityEngine
         }
     }
 
-    [Flags]
-    public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
 
     [AttributeUsage(AttributeTargets.Field)]
     public sealed class SerializeField : Attribute { }

@@ -1,5 +1,7 @@
 // Stand-in for Unity's physics queries (no engine here): rays and box overlaps against enabled BoxColliders.
 using System;
+using System.Collections.Generic;
+using System.Linq;
 
 namespace UnityEngine
 {
@@ -10,9 +12,9 @@ namespace UnityEngine
         public bool enabled { get; set; } = true;
         public bool isTrigger { get; set; }
         public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
-        internal virtual bool RaycastInternal(Ray ray, float maxDistance, out RaycastHit hit) { hit = default; return false; }
+        internal virtual bool Cast(Ray ray, float radius, float maxDistance, out RaycastHit hit) { hit = default; return false; }
         internal virtual bool OverlapsBox(Vector3 center, Vector3 half, Quaternion rot) => false;
-        public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance) => RaycastInternal(ray, maxDistance, out hitInfo);
+        public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance) => Cast(ray, 0f, maxDistance, out hitInfo);
     }
 
     public class BoxCollider : Collider
@@ -43,35 +45,46 @@ namespace UnityEngine
             }
         }
 
-        internal override bool RaycastInternal(Ray ray, float maxDistance, out RaycastHit hit)
+        internal override bool Cast(Ray ray, float radius, float maxDistance, out RaycastHit hit)
         {
             hit = default;
             World(out var c, out var h, out var r);
             var inv = Quaternion.Inverse(r);
-            Vector3 o = inv * (ray.origin - c), d = inv * ray.direction;
+            Vector3 o = inv * (ray.origin - c), d = inv * ray.direction, e = h + Vector3.one * radius;
             float tmin = float.NegativeInfinity, tmax = float.PositiveInfinity;
-            int axis = -1;
-            float sign = 0f;
             for (int i = 0; i < 3; i++)
             {
                 if (Math.Abs(d[i]) < 1E-9f)
                 {
-                    if (o[i] < -h[i] || o[i] > h[i]) return false;
+                    if (o[i] < -e[i] || o[i] > e[i]) return false;
                     continue;
                 }
-                float t1 = (-h[i] - o[i]) / d[i], t2 = (h[i] - o[i]) / d[i];
-                float s = -1f;
-                if (t1 > t2) { (t1, t2) = (t2, t1); s = 1f; }
-                if (t1 > tmin) { tmin = t1; axis = i; sign = s; }
+                float t1 = (-e[i] - o[i]) / d[i], t2 = (e[i] - o[i]) / d[i];
+                if (t1 > t2) (t1, t2) = (t2, t1);
+                tmin = Math.Max(tmin, t1);
                 tmax = Math.Min(tmax, t2);
             }
-            if (axis < 0 || tmin > tmax || tmin < 0f || tmin > maxDistance) return false;
-            var n = Vector3.zero;
-            n[axis] = sign;
-            hit.distance = tmin;
-            hit.point = ray.origin + ray.direction * tmin;
-            hit.normal = r * n;
+            if (tmin > tmax || tmax < 0f || tmin > maxDistance) return false;
             hit.collider = this;
+            if (tmin < 0f)
+            {
+                if (radius <= 0f) return false;
+                hit.normal = -ray.direction;
+                return true;
+            }
+            var p = o + d * tmin;
+            var onBox = Vector3.Min(Vector3.Max(p, -h), h);
+            var n = p - onBox;
+            if (n.sqrMagnitude < 1E-12f)
+            {
+                int axis = 0;
+                for (int i = 1; i < 3; i++) if (Math.Abs(p[i]) / e[i] > Math.Abs(p[axis]) / e[axis]) axis = i;
+                n = Vector3.zero;
+                n[axis] = Math.Sign(p[axis]);
+            }
+            hit.distance = tmin;
+            hit.point = c + r * onBox;
+            hit.normal = r * n.normalized;
             return true;
         }
 
@@ -96,24 +109,27 @@ namespace UnityEngine
 
     public static class Physics
     {
-        public static bool queriesHitTriggers { get; set; } = true;
+        public const int DefaultRaycastLayers = ~4;
 
         static bool Eligible(Collider c, int layerMask, QueryTriggerInteraction q) =>
             c.enabled && c.gameObject.activeInHierarchy && (layerMask & (1 << c.gameObject.layer)) != 0
-            && (!c.isTrigger || q == QueryTriggerInteraction.Collide || q == QueryTriggerInteraction.UseGlobal && queriesHitTriggers);
+            && (!c.isTrigger || q == QueryTriggerInteraction.Collide || q == QueryTriggerInteraction.UseGlobal);
 
+        public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
+        {
+            var ray = new Ray(origin, direction);
+            var hits = new List<RaycastHit>();
+            foreach (var c in Object.Live<Collider>().ToArray())
+                if (Eligible(c, layerMask, queryTriggerInteraction) && c.Cast(ray, radius, maxDistance, out var h)) hits.Add(h);
+            return hits.ToArray();
+        }
+        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction) =>
+            SphereCastAll(origin, 0f, direction, maxDistance, layerMask, queryTriggerInteraction);
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
         {
-            hitInfo = default;
-            bool found = false;
-            var ray = new Ray(origin, direction);
-            foreach (var c in Object.Live<Collider>())
-                if (Eligible(c, layerMask, queryTriggerInteraction) && c.RaycastInternal(ray, maxDistance, out var h) && (!found || h.distance < hitInfo.distance))
-                {
-                    hitInfo = h;
-                    found = true;
-                }
-            return found;
+            var hits = RaycastAll(origin, direction, maxDistance, layerMask, queryTriggerInteraction);
+            hitInfo = hits.OrderBy(h => h.distance).FirstOrDefault();
+            return hits.Length > 0;
         }
         public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction) =>
             Raycast(origin, direction, out _, maxDistance, layerMask, queryTriggerInteraction);

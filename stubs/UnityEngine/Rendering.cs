@@ -16,7 +16,6 @@ namespace UnityEngine
     {
         public float fieldOfView { get; set; } = 60f;
         public float nearClipPlane { get; set; } = 0.3f;
-        public float farClipPlane { get; set; } = 1000f;
         public RenderTexture targetTexture { get; set; }
         public int pixelWidth => targetTexture != null ? targetTexture.width : Screen.width;
         public int pixelHeight => targetTexture != null ? targetTexture.height : Screen.height;
@@ -69,7 +68,7 @@ namespace UnityEngine
         }
         public TextureFormat format { get; private set; }
 
-        public bool LoadImage(byte[] data)
+        public bool LoadImage(byte[] data, bool markNonReadable = false)
         {
             byte[] sig = { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A };
             if (data == null || data.Length < 24 || !data.Take(8).SequenceEqual(sig)
@@ -168,26 +167,21 @@ namespace UnityEngine
         public Texture GetTexture(int nameID) => _values.TryGetValue(nameID, out var v) ? v as Texture : null;
         public void EnableKeyword(string keyword) => _keywords.Add(keyword);
         public void DisableKeyword(string keyword) => _keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => _keywords.Contains(keyword);
     }
 
     public sealed class MaterialPropertyBlock
     {
         internal readonly Dictionary<int, object> _values = new Dictionary<int, object>();
-        public bool isEmpty => _values.Count == 0;
-        public void Clear() => _values.Clear();
         public void SetFloat(int nameID, float value) => _values[nameID] = value;
         public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
         public void SetColor(int nameID, Color value) => _values[nameID] = value;
         public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
-        public float GetFloat(int nameID) => _values.TryGetValue(nameID, out var v) && v is float f ? f : 0f;
-        public Color GetColor(int nameID) => _values.TryGetValue(nameID, out var v) && v is Color c ? c : default;
     }
 
     public class Mesh : Object
     {
         Vector3[] _vertices = Array.Empty<Vector3>(), _normals = Array.Empty<Vector3>();
-        Vector4[][] _uvs = new Vector4[8][];
+        Vector3[][] _uvs = new Vector3[8][];
         List<int[]> _submeshes = new List<int[]> { Array.Empty<int>() };
 
         public Mesh() { }
@@ -195,18 +189,17 @@ namespace UnityEngine
         {
             var m = (Mesh)base.CloneShallow();
             m._submeshes = new List<int[]>(_submeshes);
-            m._uvs = (Vector4[][])_uvs.Clone();
+            m._uvs = (Vector3[][])_uvs.Clone();
             return m;
         }
 
         public Bounds bounds { get; set; }
-        public int vertexCount => _vertices.Length;
         public Vector3[] vertices { get => (Vector3[])_vertices.Clone(); set => _vertices = (Vector3[])value.Clone(); }
         public Vector3[] normals { get => (Vector3[])_normals.Clone(); set => _normals = (Vector3[])value.Clone(); }
         public Vector2[] uv
         {
             get => _uvs[0]?.Select(v => new Vector2(v.x, v.y)).ToArray() ?? Array.Empty<Vector2>();
-            set => _uvs[0] = value.Select(v => (Vector4)v).ToArray();
+            set => _uvs[0] = value.Select(v => (Vector3)v).ToArray();
         }
         public int[] triangles
         {
@@ -220,8 +213,8 @@ namespace UnityEngine
         }
         public void SetVertices(List<Vector3> inVertices) => _vertices = inVertices.ToArray();
         public void SetNormals(List<Vector3> inNormals) => _normals = inNormals.ToArray();
-        public void SetUVs(int channel, List<Vector2> uvs) => _uvs[channel] = uvs.Select(v => (Vector4)v).ToArray();
-        public void SetUVs(int channel, List<Vector3> uvs) => _uvs[channel] = uvs.Select(v => (Vector4)v).ToArray();
+        public void SetUVs(int channel, List<Vector2> uvs) => _uvs[channel] = uvs.Select(v => (Vector3)v).ToArray();
+        public void SetUVs(int channel, List<Vector3> uvs) => _uvs[channel] = uvs.ToArray();
         public void SetTriangles(List<int> triangles, int submesh) => SetTriangles(triangles.ToArray(), submesh);
         public void SetTriangles(int[] triangles, int submesh)
         {
@@ -300,11 +293,6 @@ namespace UnityEngine
         {
             _block = new MaterialPropertyBlock();
             foreach (var kv in properties._values) _block._values[kv.Key] = kv.Value;
-        }
-        public void GetPropertyBlock(MaterialPropertyBlock dest)
-        {
-            dest.Clear();
-            if (_block != null) foreach (var kv in _block._values) dest._values[kv.Key] = kv.Value;
         }
     }
 

@@ -17,7 +17,6 @@ namespace UnityEngine.SceneManagement
         public string path => Data?.path;
         public bool isLoaded => Data != null;
         public bool IsValid() => Data != null;
-        public int rootCount => GetRootGameObjects().Length;
         public GameObject[] GetRootGameObjects()
         {
             int h = _handle;
@@ -40,7 +39,6 @@ namespace UnityEngine.SceneManagement
 
         public static int sceneCount => _scenes.Count;
         public static Scene GetSceneAt(int index) => new Scene(_scenes[index].handle);
-        public static Scene GetActiveScene() => new Scene(_activeHandle);
         public static Scene GetSceneByName(string name) => new Scene(_scenes.FirstOrDefault(s => s.name == name)?.handle ?? 0);
 
         public static void LoadScene(string sceneName, LoadSceneMode mode)
