@@ -179,14 +179,22 @@ namespace FishNet.Managing
 
         internal void Send(NetworkConnection sender, byte[] data, Channel channel) => _incoming.Enqueue((sender, data, channel));
 
+        // Server handlers run on the host machine, where only the host's own connection is the local client.
+        internal static bool Reading;
+
         internal void ReadIncoming()
         {
-            for (var count = _incoming.Count; count > 0; count--)
+            Reading = true;
+            try
             {
-                var (sender, data, channel) = _incoming.Dequeue();
-                if (Clients.TryGetValue(sender.ClientId, out var current) && current == sender)
-                    BroadcastHandlers.Decode(_handlers, sender, data, channel);
+                for (var count = _incoming.Count; count > 0; count--)
+                {
+                    var (sender, data, channel) = _incoming.Dequeue();
+                    if (Clients.TryGetValue(sender.ClientId, out var current) && current == sender)
+                        BroadcastHandlers.Decode(_handlers, sender, data, channel);
+                }
             }
+            finally { Reading = false; }
         }
     }
 
@@ -196,13 +204,14 @@ namespace FishNet.Managing
 
         public bool Started { get; private set; }
         public NetworkConnection Connection { get; private set; }
+        internal NetworkConnection HostConnection { get; private set; }
 
         // Host API: starts the local client as a new connection (ClientId 0 when the server has none yet).
         public void StartConnection()
         {
             if (Started) return;
             var server = NetworkManager.Instance.ServerManager;
-            Connection = server.AddRemoteClient();
+            Connection = HostConnection = server.AddRemoteClient();
             Started = true;
             foreach (var behaviour in FindObjectsOfType<NetworkBehaviour>().Where(b => b.IsServerInitialized && !b.IsDeinitializing).ToArray())
                 behaviour.OnStartClient();

@@ -14,7 +14,7 @@ namespace FishNet.Connection
         public int ClientId { get; }
         public bool IsAuthenticated { get; internal set; }
         public bool IsValid => ClientId >= 0 && !_removed;
-        public bool IsLocalClient => InstanceFinder.ClientManager is { } client && client.Connection == this;
+        public bool IsLocalClient => InstanceFinder.ClientManager is { } client && (Managing.ServerManager.Reading ? client.HostConnection : client.Connection) == this;
         public List<object> Inbox { get; } = new List<object>();
     }
 

@@ -47,7 +47,7 @@ namespace Host
                     Aim(card => CardTitle(card).Contains(rest, StringComparison.OrdinalIgnoreCase));
                     break;
                 case "aim":
-                    Player.LocalPlayer.LookAt(PlayerOf(rest).Transform.position + Vector3.up * 0.9f);
+                    Local().LookAt(PlayerOf(rest).Transform.position + Vector3.up * 0.9f);
                     _out.WriteLine($"{NameOf(_network.ClientManager.Connection)} aims at {rest}");
                     break;
                 case "shoot": Shoot(); break;
@@ -67,6 +67,25 @@ namespace Host
                     Player moved = PlayerOf(words[1]);
                     Server.Instance.RpcLogic___TeleportPlayer___3852204532(moved, new Vector3(Float(words[2]), Float(words[3]), Float(words[4])), moved.Yaw);
                     _out.WriteLine($"{moved.SteamName} is at {moved.Transform.position}");
+                    break;
+                case "give": Give(PlayerOf(words[1]), words[2], words.Length > 3 ? int.Parse(words[3]) : 1); break;
+                case "slot":
+                    Local().Inventory.LocalTrySelectSlot(int.Parse(rest));
+                    _out.WriteLine(Holding(Local()));
+                    break;
+                case "pickup":
+                    Local().Holding.PickUpInput();
+                    _out.WriteLine(Holding(Local()));
+                    break;
+                case "drop":
+                    Local().Holding.DropInput();
+                    _out.WriteLine(Holding(Local()));
+                    break;
+                case "walk": Local().Movement._moveInput = new Vector2(Float(words[1]), Float(words[2])); break;
+                case "jump":
+                    Local().Movement.Jump();
+                    Step(1);
+                    _out.WriteLine($"{Local().SteamName} is at height {Local().Transform.position.y:0.00}");
                     break;
                 case "mouse": Input.PressMouseButton(0); break;
                 case "journal": PlayerThinking.ToggleJournal(); break;
@@ -136,8 +155,9 @@ namespace Host
                 ?? buttons.FirstOrDefault(button => Label(button).Contains(text, StringComparison.OrdinalIgnoreCase))
                 ?? buttons.FirstOrDefault(button => Row(button).Contains(text, StringComparison.OrdinalIgnoreCase))
                 ?? throw new ArgumentException("no active button labelled " + text);
-            if (!target.interactable) { _out.WriteLine($"\"{Row(target).Trim()}\" is not interactable"); return; }
-            _out.WriteLine($"clicked \"{Row(target).Trim()}\"");
+            string name = $"\"{Label(target)}\" in \"{RowLabel(target.transform.parent)}\"";
+            if (!target.interactable) { _out.WriteLine(name + " is not interactable"); return; }
+            _out.WriteLine("clicked " + name);
             target.onClick.Invoke();
         }
 
@@ -163,20 +183,35 @@ namespace Host
             GameObject draft = GameObject.Find("GameModeRoundsPhysicalDraft");
             Transform card = draft ? draft.transform.Cast<Transform>().FirstOrDefault(match) : null;
             if (!card) throw new ArgumentException("no such draft card in front of " + NameOf(_network.ClientManager.Connection));
-            Player.LocalPlayer.LookAt(card.position);
+            Local().LookAt(card.position);
             _out.WriteLine($"{NameOf(_network.ClientManager.Connection)} aims at {CardTitle(card)}");
+        }
+
+        static Player Local() => Player.LocalPlayer ?? throw new ArgumentException(NameOf(_network.ClientManager.Connection) + " has no player in the game");
+
+        static string Holding(Player player) => $"{player.SteamName} holds {(player.Holding.HeldItem ? player.Holding.HeldItem.GetName() : "nothing")}";
+
+        // Another mod or a console granting an upgrade, on the target the plug-in itself uses.
+        static void Give(Player player, string name, int stacks)
+        {
+            UpgradeDefinition upgrade = UpgradeApi.Catalog.All.FirstOrDefault(candidate => candidate.Id.EndsWith("/" + name, StringComparison.OrdinalIgnoreCase))
+                ?? throw new ArgumentException("no upgrade " + name);
+            Item model = (Item)Internal("LobbyNetwork", "SelectedWeapon");
+            UpgradeTarget target = model && upgrade.SupportsScope(UpgradeScope.ItemModel) ? UpgradeTarget.ForItemModel(player, model) : UpgradeTarget.ForPlayer(player);
+            bool added = UpgradeApi.State.AddStacks(GameModeRoundsUpgradeApi.ContextId, target, upgrade.Id, stacks);
+            _out.WriteLine($"{player.SteamName}: {upgrade.DisplayName} x{UpgradeApi.State.GetStacks(GameModeRoundsUpgradeApi.ContextId, target, upgrade.Id)}{(added ? "" : " (refused)")}");
         }
 
         static void Shoot()
         {
-            Player player = Player.LocalPlayer ?? throw new ArgumentException(NameOf(_network.ClientManager.Connection) + " has no player in the game");
+            Player player = Local();
             if (player.Holding.HeldItem is not Weapon weapon) throw new ArgumentException(player.SteamName + " holds no weapon");
             int ammo = weapon.Ammo;
             player.Holding.Fire();
             _out.WriteLine($"{player.SteamName} fires the {weapon.GetName()}: ammo {ammo} -> {weapon.Ammo}");
         }
 
-        static bool LobbyOpen => (bool)typeof(Plugin).GetProperty("IsLobbyOpen", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+        static bool LobbyOpen => (bool)Internal("Plugin", "IsLobbyOpen");
 
         static object Internal(string type, string member, params object[] args)
         {
@@ -191,26 +226,25 @@ namespace Host
 
         static void Show()
         {
-            object plugin = Internal("Plugin", "Instance");
-            _out.WriteLine($"phase: {(plugin == null ? "no plug-in" : Read(Read(plugin, "Session"), "Phase"))}   acting as: {NameOf(_network.ClientManager.Connection)}");
+            _out.WriteLine($"phase: {Read(Read(Internal("Plugin", "Instance"), "Session"), "Phase")}   acting as: {NameOf(_network.ClientManager.Connection)}");
             _out.WriteLine($"lobby: rounds played {Internal("LobbyNetwork", "CompletedRounds")}/{Internal("LobbyNetwork", "RoundCount")}, weapon {Internal("LobbyNetwork", "WeaponName")}, winner upgrades {((bool)Internal("LobbyNetwork", "WinnerGetsUpgrade") ? "on" : "off")}");
+            foreach (object lobbyPlayer in (IEnumerable)Internal("LobbyNetwork", "Players"))
+                _out.WriteLine($"  {Read(lobbyPlayer, "Name")}: {((bool)Read(lobbyPlayer, "Ready") ? "ready" : "not ready")}, score {Read(lobbyPlayer, "Score")}");
             if ((int)Internal("LobbyNetwork", "ActiveDrafterClientId") >= 0)
             {
                 var choices = ((IEnumerable)Internal("LobbyNetwork", "UpgradeChoices")).Cast<object>().Select(choice => (string)Read(choice, "Name")).ToArray();
                 int hovered = (int)Internal("LobbyNetwork", "HoveredUpgradeIndex");
                 _out.WriteLine($"draft: {Internal("LobbyNetwork", "ActiveDrafterName")} chooses from [{string.Join(", ", choices)}], pointing at {(hovered >= 0 && hovered < choices.Length ? choices[hovered] : "none")}");
             }
-            foreach (object lobbyPlayer in (IEnumerable)Internal("LobbyNetwork", "Players"))
-                _out.WriteLine($"  {Read(lobbyPlayer, "Name")}: {((bool)Read(lobbyPlayer, "Ready") ? "ready" : "not ready")}, score {Read(lobbyPlayer, "Score")}");
             _out.WriteLine("texts:");
             for (int index = 0; index < SceneManager.sceneCount; index++)
                 foreach (GameObject root in SceneManager.GetSceneAt(index).GetRootGameObjects())
                     foreach (TMP_Text text in root.GetComponentsInChildren<TMP_Text>())
                         if (text.isActiveAndEnabled && Plain(text).Length > 0 && Visible(text.transform))
                             _out.WriteLine($"  [{root.name}] {Plain(text).Replace("\n", "\n      ")}");
-            _out.WriteLine($"players ({NameOf(_network.ClientManager.Connection)}'s view {View()}):");
+            _out.WriteLine($"players (view of {NameOf(_network.ClientManager.Connection)}: {View()}):");
             Item weaponModel = (Item)Internal("LobbyNetwork", "SelectedWeapon");
-            bool modeActive = (bool)typeof(Plugin).GetProperty("IsModeActive", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+            bool modeActive = (bool)Internal("Plugin", "IsModeActive");
             foreach (Player player in PlayerManager.Players.Where(player => player && !player.IsDeinitializing))
             {
                 int maxHealth = modeActive ? (int)Internal("PlayerUpgradeEffects", "MaxHealth", player, false) : PlayerVitals.MaxHealth;
@@ -231,12 +265,14 @@ namespace Host
             if (!camera) return "no camera";
             Transform eye = camera.transform;
             Player seen = PlayerManager.Players.Where(player => player && player != Player.LocalPlayer && !player.IsDeinitializing)
-                .OrderBy(player => Vector3.Angle(eye.forward, player.Transform.position + Vector3.up - eye.position))
-                .FirstOrDefault(player => Vector3.Angle(eye.forward, player.Transform.position + Vector3.up - eye.position) < 15f);
+                .OrderByDescending(player => Facing(eye, player.Transform.position + Vector3.up))
+                .FirstOrDefault(player => Facing(eye, player.Transform.position + Vector3.up) > 0.9f);
             GameObject cards = GameObject.Find("GameModeRoundsPhysicalDraft");
-            if (cards && Vector3.Angle(eye.forward, cards.transform.position - eye.position) < 15f) return "looks at the draft cards";
+            if (cards && Facing(eye, cards.transform.position) > 0.9f) return "looks at the draft cards";
             return seen ? "looks at " + seen.SteamName : "looks at no player";
         }
+
+        static float Facing(Transform eye, Vector3 point) => Vector3.Dot(eye.forward, (point - eye.position).normalized);
 
         static string Plain(TMP_Text text) => (text.richText ? Regex.Replace(text.text, "<[^<>]*>", "") : text.text).Trim();
 

@@ -53,7 +53,6 @@ namespace Host
                 try { Run(command.Split(' ', StringSplitOptions.RemoveEmptyEntries)); }
                 catch (Exception e) when (e is not OutOfMemoryException) { _out.WriteLine("error: " + e.Message); }
             }
-            Console.SetOut(_out);
             return 0;
         }
 

@@ -172,6 +172,7 @@ namespace UnityEngine
     public sealed class MaterialPropertyBlock
     {
         internal readonly Dictionary<int, object> _values = new Dictionary<int, object>();
+        public void Clear() => _values.Clear();
         public void SetFloat(int nameID, float value) => _values[nameID] = value;
         public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
         public void SetColor(int nameID, Color value) => _values[nameID] = value;

@@ -110,6 +110,11 @@ namespace UnityEngine
         public Vector3 up => rotation * Vector3.up;
 
         public void SetPositionAndRotation(Vector3 p, Quaternion r) { rotation = r; position = p; }
+        public void LookAt(Vector3 worldPosition)
+        {
+            var d = worldPosition - position;
+            if (d.sqrMagnitude > 0f) rotation = Quaternion.LookRotation(d, Vector3.up);
+        }
         public void SetLocalPositionAndRotation(Vector3 p, Quaternion r) { _localPosition = p; localRotation = r; }
 
         public Vector3 TransformPoint(Vector3 p)
