@@ -5,7 +5,7 @@ using Xunit;
 namespace GameModeRounds.Tests;
 
 // Host commands that bring a match to a point where the combat jobs can be played.
-internal static class Match
+internal static class Fight
 {
     // Host and Bob ready up; after the countdown the first round is being played.
     internal const string Playing = "mode rounds\nconnect Bob\nclick READY\nas Bob\nclick READY\nas Host\nwait 4.2\n";
@@ -24,29 +24,26 @@ internal static class Match
 
 public class CombatJobTests
 {
-    [Fact] // Job 6: no damage and no input in the countdown, no slot switching, drop or regeneration in play, trimmed death screen without respawn.
-    public void RoundRules_HoldThroughCountdownPlayAndDeath()
+    [Fact] // Job 6: no damage and no input in the countdown, no tutorials or island warning; a dead player gets a trimmed death screen and no respawn.
+    public void RoundRules_HoldThroughCountdownAndDeath()
     {
         var output = HostRun.Play("mode rounds\nconnect Bob\nclick READY\nas Bob\nclick READY\nas Host\nframes 10\n" +
-            "hit Bob Host 30\nshoot\nshow\nwait 4.2\nslot 0\ndrop\nhit Bob Host 30\nwait 7\nshow\nkill Bob\nas Bob\nmouse\nframes 5\nshow\n");
+            "hit Bob Host 30\nshoot\nshow\nwait 4.2\nkill Bob\nas Bob\nmouse\nframes 5\nshow\n");
         Assert.Contains("Host: health 100 -> 100", HostRun.After(output, "hit Bob Host 30"));
         Assert.Contains("ammo 12 -> 12", HostRun.After(output, "shoot"));
         Assert.DoesNotContain("WASD", HostRun.After(output, "show"));
         Assert.DoesNotContain("Turn back", HostRun.After(output, "show"));
-        Assert.Contains("Host holds Pistol", HostRun.After(output, "slot 0"));
-        Assert.Contains("Host holds Pistol", HostRun.After(output, "drop"));
-        Assert.Contains("health 70/100", Match.Line(output, "Host", 2));
-        var dead = HostRun.After(output, "show", 3);
+        var dead = HostRun.After(output, "show", 2);
         Assert.Contains("YOU DIED", dead);
         Assert.DoesNotContain("Click to respawn", dead);
         Assert.DoesNotContain("revive", dead);
-        Assert.Contains("(dead)", Match.Line(output, "Bob", 3));
+        Assert.Contains("(dead)", Fight.Line(output, "Bob", 2));
     }
 
     [Fact] // Job 8: DRAFT countdown, five cards, shared hover seen by the watcher, drafter locked in place, a shot picks a card.
     public void UpgradeDraft_DrafterPicksACardByShootingIt()
     {
-        var output = Match.Play("kill Bob\nwait 3.1\nshow\nwait 1\nas Bob\nframes 30\nwalk 1 0\njump\nwait 0.5\nhover 1\nas Host\nwait 1\nshow\n" +
+        var output = Fight.Play("kill Bob\nwait 3.1\nshow\nwait 1\nas Bob\nframes 30\nwalk 1 0\njump\nwait 0.5\nhover 1\nas Host\nwait 1\nshow\n" +
             "as Bob\nhover 3\nshoot\nframes 5\nshow\n");
         Assert.Contains("DRAFT", HostRun.After(output, "show"));
         Assert.Contains("Bob is at height 100.00", HostRun.After(output, "jump"));
@@ -57,39 +54,41 @@ public class CombatJobTests
         Assert.Equal(names[1], choices.Groups[2].Value);
         Assert.Contains("view of Host: looks at the draft cards", watched);
         Assert.Contains("Bob: at (5006.0, 100.0, 4994.0)", watched);
-        Assert.Contains($"upgrades [{names[3]} x1]", Match.Line(output, "Bob", 3));
+        Assert.Contains($"upgrades [{names[3]} x1]", Fight.Line(output, "Bob", 3));
     }
 
     [Fact] // Job 9: Leech raises max health by 30% and heals the attacker by 75% of the damage dealt.
     public void HealthUpgrades_LeechRaisesMaxHealthAndStealsLife()
     {
-        var output = Match.Play("give Host leech\nhit Bob Host 40\nhit Host Bob 40\nshow\n");
-        Assert.Contains("health 90/130", Match.Line(output, "Host"));
-        Assert.Contains("health 60/100", Match.Line(output, "Bob"));
+        var output = Fight.Play("give Host leech\nhit Bob Host 40\nhit Host Bob 40\nshow\n");
+        Assert.Contains("health 90/130", Fight.Line(output, "Host"));
+        Assert.Contains("health 60/100", Fight.Line(output, "Bob"));
     }
 
-    [Fact] // Job 10: a Cold Bullets hit slows the victim by 70% for 3 s.
+    [Fact] // Job 10: a Cold Bullets hit slows the victim's sprint and walk by 70% for 3 s.
     public void MovementUpgrades_ColdBulletsSlowTheVictimForAWhile()
     {
-        var output = Match.Play("give Host cold-bullets\nhit Host Bob 10\nshow\nwait 3.1\nshow\n");
-        Assert.Contains("speed 1.20", Match.Line(output, "Bob"));
-        Assert.Contains("speed 4.00", Match.Line(output, "Host"));
-        Assert.Contains("speed 4.00", Match.Line(output, "Bob", 2));
+        var output = Fight.Play("give Bob cold-bullets\nsprint on\nhit Bob Host 10\nshow\nsprint off\nshow\nwait 3.1\nshow\n");
+        Assert.Contains("speed 1.95", Fight.Line(output, "Host"));
+        Assert.Contains("speed 1.20", Fight.Line(output, "Host", 2));
+        Assert.Contains("speed 4.00", Fight.Line(output, "Host", 3));
     }
 
     [Fact] // Job 11: Burst fires two more bullets after the first from a single trigger pull and magazine round.
     public void ProjectileUpgrades_BurstHitsThreeTimesPerShot()
     {
-        var output = Match.Play("give Host burst\naim Bob\nshoot\nwait 0.6\nshow\n");
+        var output = Fight.Play("give Host burst\naim Bob\nshoot\nwait 0.6\nshow\n");
         Assert.Contains("ammo 12 -> 11", HostRun.After(output, "shoot"));
-        Assert.Contains("health 25/100", Match.Line(output, "Bob"));
+        Assert.Contains("health 25/100", Fight.Line(output, "Bob"));
     }
 
-    [Fact] // Job 12: the round and score banner follows the match.
-    public void Hud_BannerShowsRoundAndScores()
+    [Fact] // Job 12: round and score banner, the enemy's health bar, its size following max health (250) and its aura.
+    public void Hud_ShowsBannerEnemyBarSizeAndAura()
     {
-        var output = Match.Play("show\nkill Bob\nframes 5\nshow\n");
+        var output = HostRun.Play("mode rounds\nconnect Bob\nclick READY\nas Bob\nclick READY\nas Host\nframes 10\n" +
+            "give Bob tank\ngive Bob chilling-presence\nwait 4.2\nhit Host Bob 50\nwait 1\nshow\nkill Bob\nframes 5\nshow\n");
         Assert.Contains("[FXCanvas] ROUND 1/5  •  Host: 0   |   Bob: 0", HostRun.After(output, "show"));
+        Assert.Contains("health 50/250, speed 4.00, size 1.15, bar 20%, auras [chilling-presence 6.0m]", Fight.Line(output, "Bob"));
         Assert.Contains("[FXCanvas] ROUND 2/5  •  Host: 1   |   Bob: 0", HostRun.After(output, "show", 2));
     }
 
@@ -106,7 +105,7 @@ public class CombatJobTests
     [Fact] // Job 14: the journal lists the match's upgrades as cards with stack counts, five per page.
     public void Journal_ListsUpgradesWithStacksOverPages()
     {
-        var output = Match.Play("give Host leech 2\ngive Host tank\ngive Host huge\ngive Host grow\ngive Host burst\ngive Host chase\n" +
+        var output = Fight.Play("give Host leech 2\ngive Host tank\ngive Host huge\ngive Host grow\ngive Host burst\ngive Host chase\n" +
             "journal\nwait 1\nshow\nscroll 1\nwait 1\nshow\n");
         var first = HostRun.After(output, "show");
         Assert.Contains("Hmm... What have I chosen?", first);

@@ -45,21 +45,22 @@ public class LobbyRuleTests
     }
 
     [Fact]
-    public void Disconnect_LeaverDropsFromTheLobbyAndTheReadyRestStart()
+    public void Disconnect_LeaverDropsFromTheLobby()
     {
         var output = Play(Lobby + "connect Cid\n" + ReadyAll + "show\nleave Cid\nframes 10\nshow\n");
-        Assert.Contains("phase: Lobby", After(output, "show"));
+        Assert.Contains("  Cid: not ready", After(output, "show"));
         var left = After(output, "show", 2);
         Assert.DoesNotContain("Cid", left);
-        Assert.Contains("phase: Countdown", left);
+        Assert.Matches(@"  Host: ready.*\n  Bob: ready", left);
     }
 
     [Fact]
-    public void Disconnect_FewerThanTwoPlayersInPlayEndTheMatch()
+    public void Disconnect_LeaverInPlayLosesTheRound()
     {
-        var show = After(Play(Playing + "leave Bob\nframes 5\nshow\n"), "show");
-        Assert.Contains("phase: Results", show);
-        Assert.Contains("MATCH COMPLETE — 0/5 ROUNDS", show);
+        var show = After(Play(Lobby + "connect Cid\n" + ReadyAll + "as Cid\nclick READY\nas Host\nwait 4.5\nkill Cid\nleave Bob\nframes 5\nshow\n"), "show");
+        Assert.Contains("phase: Countdown", show);
+        Assert.Contains("Host: ready, score 1", show);
+        Assert.DoesNotContain("Bob", show);
     }
 
     [Fact]
@@ -71,6 +72,14 @@ public class LobbyRuleTests
             new GMMapDefinition("t1.cased-arena", Plugin.ModeId.ToLowerInvariant(), "Cased", "cased.bundle", "Cased", 1)));
         Assert.DoesNotContain(GMMapApi.Catalog.ForMode("Other.Mode"), arena => arena.Id == "t1.foreign-arena");
         Assert.DoesNotContain(GMMapApi.Catalog.ForMode(Plugin.ModeId.ToLowerInvariant()), arena => arena.Id == "t1.cased-arena");
+    }
+
+    [Fact]
+    public void Arena_MissingArenaKeepsTheLobbyAndClearsReadyStates()
+    {
+        var output = Play(Lobby + "arenas missing\n" + ReadyAll + "frames 10\nshow\n");
+        Assert.Contains("Could not start GameMode: Rounds", output);
+        Assert.Matches(@"phase: Lobby(.*\n)*  Host: not ready.*\n  Bob: not ready", After(output, "show"));
     }
 
     [Fact]

@@ -29,6 +29,7 @@ public class MatchJobTests
     {
         var show = After(Play("connect Bob\nmode rounds\nconnect Cid\nas Cid\nshow\n"), "show");
         Assert.Contains("phase: Lobby   acting as: Cid", show);
+        Assert.Contains("upgrade context: LanvoRo.GameModeRounds/match", show);
         Assert.Matches(@"  Host: not ready, score 0\n  Bob: not ready, score 0\n  Cid: not ready, score 0\n", show);
     }
 
@@ -51,26 +52,28 @@ public class MatchJobTests
     [Fact]
     public void Job04_MenuBoatShowsTheLobbyPlayersNameTags()
     {
-        var output = Play(Lobby + "connect Cid\nshow\nleave Cid\nshow\n");
-        foreach (var name in new[] { "Host", "Bob", "Cid" })
-            Assert.Contains($"[MenuCanvas] {name}\n", After(output, "show"));
-        Assert.DoesNotContain("[MenuCanvas] Cid\n", After(output, "show", 2));
+        var output = Play("mode rounds\nconnect Bob bean\nconnect Cid\nshow\nleave Cid\nshow\n");
+        Assert.Contains("boat: SkinPreview Host (regular), Character Bob (bean), Character (1) Cid (regular)\n", After(output, "show"));
+        Assert.Contains("boat: SkinPreview Host (regular), Character Bob (bean)\n", After(output, "show", 2));
     }
 
     [Fact]
     public void Job05_AllReadyLoadsTheArenaGivesTheWeaponAndCountsDown()
     {
-        var output = Play(Lobby + "click Weapon >\n" + ReadyAll + "frames 10\nshow\nwait 1\nshow\nwait 1\nshow\nwait 1\nshow\nwait 1\nshow\n");
-        var first = After(output, "show");
-        Assert.Contains("phase: Countdown", first);
-        Assert.Contains("[FXCanvas] 3\n", first);
-        Assert.Contains("Host: at (4994.0, 100.0, 4994.0), health 100/100", first);
-        Assert.Contains("Bob: at (5006.0, 100.0, 4994.0), health 100/100", first);
-        Assert.Contains("holding Shotgun", first);
+        var output = Play(Lobby + "click Weapon >\n" + ReadyAll + "frames 10\nshow\nwait 1\nshow\nwait 1\nshow\nwait 1\nshow\nwait 1\nshow\n"
+            + "kill Bob\n" + Draft("Bob") + "show\n");
+        Assert.Contains("phase: Countdown", After(output, "show"));
+        Assert.Contains("[FXCanvas] 3\n", After(output, "show"));
         Assert.Contains("[FXCanvas] 2\n", After(output, "show", 2));
         Assert.Contains("[FXCanvas] 1\n", After(output, "show", 3));
         Assert.Contains("[FXCanvas] FIGHT\n", After(output, "show", 4));
         Assert.Contains("phase: Playing", After(output, "show", 5));
+        foreach (var round in new[] { 1, 6 })
+        {
+            var show = After(output, "show", round);
+            Assert.Matches(@"Host: at \(4994.0, 100.0, 4994.0\), .*holding Shotgun", show);
+            Assert.Matches(@"Bob: at \(5006.0, 100.0, 4994.0\), .*holding Shotgun", show);
+        }
     }
 
     [Fact]
@@ -107,11 +110,13 @@ public class MatchJobTests
     [Fact]
     public void Job16_DeselectingTheModeRemovesLobbyHudAndMatchState()
     {
-        var output = Play(Playing + "kill Bob\n" + Draft("Bob") + "show\nmode off\nframes 3\nshow\n");
+        var output = Play(Playing + "kill Bob\n" + Draft("Bob") + "give Host leech\nshow\nmode off\nframes 3\nshow\n");
         Assert.Contains("[FXCanvas] ROUND 2/5", After(output, "show"));
+        Assert.Contains("upgrades [Leech x1], holding Pistol", After(output, "show"));
         var off = After(output, "show", 2);
         Assert.Contains("phase: Inactive", off);
         Assert.Contains("lobby: rounds played 0/5", off);
+        Assert.Contains("upgrade context: LanvoRo.UpgradeCore/default", off);
         Assert.DoesNotContain("[FXCanvas]", off);
         Assert.DoesNotContain("FISHY ROUNDS", off);
         Assert.Matches(@"Host: .*upgrades \[\], holding nothing", off);

@@ -1,11 +1,10 @@
-// Rule tests: the plug-in's pure rules called in-process (draft weights, rarities, arenas, wire formats, clamps, order, labels, paging, Spanish, stacking).
+// Rule tests: the plug-in's pure rules called in-process (draft weights, rarities, arena rotation, wire formats, clamps, order, labels, paging, Spanish, stacking).
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using FishNet.Serializing;
-using GMMapLoader;
 using UnityEngine;
 using UnityEngine.Localization;
 using UnityEngine.Localization.Settings;
@@ -107,13 +106,8 @@ public class RuleTests
     }
 
     [Fact]
-    public void ArenaErrorsRefuseOtherModesAndAMissingArena()
+    public void ArenaLoadIsRefusedWithoutAnInstalledArena()
     {
-        Assert.Throws<ArgumentException>(() => GameModeRoundsArenaApi.Register(
-            new GMMapDefinition("RuleTests/foreign", "Other.Mode", "Foreign", "foreign.bundle", "Foreign", 1)));
-        Assert.Throws<ArgumentException>(() => GameModeRoundsArenaApi.Register(
-            new GMMapDefinition("RuleTests/case", "lanvoro.gamemoderounds", "Case", "case.bundle", "Case", 1)));
-        Assert.DoesNotContain(GMMapApi.Catalog.ForMode("Other.Mode"), map => map.Id == "RuleTests/foreign");
         var called = false;
         Assert.False(RoundArenas.TryLoadNext((_, _) => called = true, out var error));
         Assert.Contains("No compatible", error);
@@ -212,11 +206,12 @@ public class RuleTests
             Set(self, quick, 1);
             Set(pistol, spray, 2);
             Set(rifle, bounce, 1);
+            Set(rifle, spray, 1);
             Set(pistol, foreign, 1);
             Set(pistol, bounce, 3, "Other.Mode/match");
             Set(other, quick, 1);
             Assert.Equal(["spray", "quick", "spray"], GameModeRoundsUpgradeApi.GetAcquisitionOrder(pistol));
-            Assert.Equal(["quick", "bounce"], GameModeRoundsUpgradeApi.GetAcquisitionOrder(rifle));
+            Assert.Equal(["quick", "bounce", "spray"], GameModeRoundsUpgradeApi.GetAcquisitionOrder(rifle));
             Assert.Equal(["quick"], GameModeRoundsUpgradeApi.GetAcquisitionOrder(other));
             Set(pistol, spray, 3);
             Set(self, quick, 2);

@@ -107,6 +107,19 @@ namespace FishNet.Managing
                 Initialize(group.ToArray(), null);
         }
 
+        // Leaving to the main menu: every connection is dropped and the network objects are no longer spawned.
+        public void StopConnection()
+        {
+            if (!Started) return;
+            Started = false;
+            foreach (var connection in Clients.Values) { connection._removed = true; connection.IsAuthenticated = false; connection.Inbox.Clear(); }
+            Clients.Clear();
+            _incoming.Clear();
+            _nextClientId = 0;
+            foreach (var behaviour in FindObjectsOfType<NetworkBehaviour>().Where(b => b.IsServerInitialized))
+                (behaviour.IsServerInitialized, behaviour.ObjectId, behaviour.Owner) = (false, -1, NetworkConnection.Empty);
+        }
+
         // Host API: a new authenticated connection (the local client's is the first, ClientId 0).
         public NetworkConnection AddRemoteClient()
         {
@@ -215,6 +228,16 @@ namespace FishNet.Managing
             Started = true;
             foreach (var behaviour in FindObjectsOfType<NetworkBehaviour>().Where(b => b.IsServerInitialized && !b.IsDeinitializing).ToArray())
                 behaviour.OnStartClient();
+        }
+
+        // Leaving to the main menu: the network objects stop on this client and the local connection is dropped.
+        public void StopConnection()
+        {
+            if (!Started) return;
+            Started = false;
+            foreach (var behaviour in FindObjectsOfType<NetworkBehaviour>().Where(b => b.IsServerInitialized && !b.IsDeinitializing).ToArray())
+                behaviour.OnStopClient();
+            Connection = HostConnection = null;
         }
 
         // Host API: the local client now acts as this connection and reads what was kept for it.

@@ -24,6 +24,8 @@ public class ButtonManager : MonoBehaviour
     {
         PauseManager.TogglePause(false);
         foreach (Player player in PlayerManager.Players.ToArray()) StandInGame.DespawnPlayer(player);
+        FishNet.InstanceFinder.ClientManager?.StopConnection();
+        FishNet.InstanceFinder.ServerManager?.StopConnection();
         _newGameScreen.SetActive(false);
         MainMenuManager.EnterMenu();
     }

@@ -13,6 +13,16 @@ public static partial class StandInGame
     static TMP_FontAsset _font;
     static Sprite _uiSprite;
 
+    public static bool GameplayHeldByMode;
+
+    // The native CREATE SERVER button: hosts again, then plays unless the selected mode holds the start for its lobby.
+    static void CreateServer()
+    {
+        FishNet.InstanceFinder.NetworkManager.ServerManager.StartConnection();
+        FishNet.InstanceFinder.NetworkManager.ClientManager.StartConnection();
+        if (!GameplayHeldByMode) StartGameplay();
+    }
+
     public static void BuildScene()
     {
         _font = new TMP_FontAsset { name = "LiberationSans SDF" };
@@ -78,7 +88,7 @@ public static partial class StandInGame
             typeof(CanvasRenderer), typeof(Image), typeof(Toggle)).GetComponent<Toggle>();
         Ui("Checkmark", buttons._friendlyFireToggle.transform, Vector2.zero, Vector2.one, Vector2.zero, Vector2.zero, typeof(CanvasRenderer), typeof(Image));
         Ui("Space", panel, Top, Top, new Vector2(0f, -300f), new Vector2(560f, 40f));
-        buttons._createServerButton = MakeButton("CreateServerButton", panel, "CREATE SERVER", Top, new Vector2(0f, -450f), new Vector2(360f, 64f), StartGameplay);
+        buttons._createServerButton = MakeButton("CreateServerButton", panel, "CREATE SERVER", Top, new Vector2(0f, -450f), new Vector2(360f, 64f), CreateServer);
         buttons._newGameScreen = newGameScreen.gameObject;
         newGameScreen.gameObject.SetActive(false);
     }

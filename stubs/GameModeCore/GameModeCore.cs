@@ -49,6 +49,7 @@ namespace GameModeCore
             if (!Modes.TryGetValue(modeId, out var mode)) throw new ArgumentException($"Unknown game mode '{modeId}'.", nameof(modeId));
             if (ActiveMode == mode) return;
             ActiveMode = mode;
+            StandInGame.GameplayHeldByMode = mode.StartupPolicy == GameModeStartupPolicy.RequiresLobbyConfirmation;
             _readyRaised = false;
             ActiveModeChanged?.Invoke();
             RefreshStartup();
@@ -58,6 +59,7 @@ namespace GameModeCore
         {
             if (ActiveMode == null) return;
             ActiveMode = null;
+            StandInGame.GameplayHeldByMode = false;
             _readyRaised = false;
             ActiveModeChanged?.Invoke();
         }

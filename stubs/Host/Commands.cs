@@ -24,6 +24,7 @@ namespace Host
     {
         static void Run(string[] words)
         {
+            Sync();
             string rest = string.Join(' ', words.Skip(1));
             switch (words[0].ToLowerInvariant())
             {
@@ -33,7 +34,19 @@ namespace Host
                     if (LobbyOpen) foreach (var (name, connection) in Connections.ToArray()) if (name != _hostName) Join(name, connection);
                     break;
                 case "mode" when rest == "off": GameModeApi.Deselect(); break;
-                case "connect": Connect(rest); break;
+                case "connect": Connect(words[1], words.Length > 2 && words[2] == "bean"); break;
+                case "arenas" when rest == "missing":
+                    foreach (string bundle in System.IO.Directory.GetFiles(_arenas)) System.IO.File.Delete(bundle);
+                    _out.WriteLine("the arena bundles are gone");
+                    break;
+                case "spawn":
+                    Item prefab = Enumerable.Range(0, 256).Select(id => GameInfo.IDToItem((byte)id)).FirstOrDefault(item => item && item.GetName().Equals(rest, StringComparison.OrdinalIgnoreCase))
+                        ?? throw new ArgumentException("no item " + rest);
+                    Transform eye = Local().CamObject;
+                    Item spawned = UnityEngine.Object.Instantiate(prefab, eye.position + eye.forward * 1.2f, Quaternion.identity, Server.Instance.DynamicObjectsHolder);
+                    _network.ServerManager.Spawn(spawned.gameObject);
+                    _out.WriteLine($"{spawned.GetName()} lies at {spawned.transform.position}");
+                    break;
                 case "as":
                     _network.ClientManager.ActAs(Connection(rest));
                     SteamFriends.SetPersonaName(NameOf(Connection(rest)));
@@ -82,6 +95,7 @@ namespace Host
                     _out.WriteLine(Holding(Local()));
                     break;
                 case "walk": Local().Movement._moveInput = new Vector2(Float(words[1]), Float(words[2])); break;
+                case "sprint": Local().Movement._sprintInput = rest == "on"; break;
                 case "jump":
                     Local().Movement.Jump();
                     Step(1);
@@ -106,14 +120,28 @@ namespace Host
         static NetworkConnection Connection(string name) =>
             Connections.TryGetValue(name, out var connection) ? connection : throw new ArgumentException("no player named " + name);
 
-        static string NameOf(NetworkConnection connection) => Connections.First(pair => pair.Value == connection).Key;
+        static string NameOf(NetworkConnection connection) => Connections.FirstOrDefault(pair => pair.Value == connection && connection != null).Key ?? "nobody";
+
+        // Leaving to the menu stops the network: dropped connections are gone, and a restarted local client is the host's.
+        static void Sync()
+        {
+            foreach (var (name, connection) in Connections.ToArray())
+                if (!_network.ServerManager.Clients.ContainsValue(connection)) Connections.Remove(name);
+            if (_network.ClientManager.Connection is { } local && !Connections.ContainsValue(local))
+            {
+                Connections[_hostName] = local;
+                StandInGame.SteamNames[local.ClientId] = _hostName;
+            }
+        }
 
         static Player PlayerOf(string name) =>
             PlayerManager.Players.FirstOrDefault(player => player && player.Owner == Connection(name)) ?? throw new ArgumentException(name + " has no player in the game");
 
-        static void Connect(string name)
+        static void Connect(string name, bool bean)
         {
+            if (bean) Beans.Add(name);
             if (Connections.ContainsKey(name)) throw new ArgumentException(name + " is already connected");
+            if (!_network.ServerManager.Started) throw new ArgumentException("no server is running");
             NetworkConnection connection = _network.ServerManager.AddRemoteClient();
             Connections[name] = connection;
             StandInGame.SteamNames[connection.ClientId] = name;
@@ -128,7 +156,10 @@ namespace Host
             NetworkConnection acting = _network.ClientManager.Connection;
             _network.ClientManager.ActAs(connection);
             SteamFriends.SetPersonaName(name);
+            bool look = LocalSkin.IsBean;
+            LocalSkin.IsBean = Beans.Contains(name);
             Internal("LobbyNetwork", "JoinLobby");
+            LocalSkin.IsBean = look;
             _network.ClientManager.ActAs(acting);
             SteamFriends.SetPersonaName(NameOf(acting));
         }
@@ -221,6 +252,11 @@ namespace Host
                 : owner.GetMethod(member, flags, args.Select(arg => arg.GetType()).ToArray()).Invoke(null, args);
         }
 
+        static object Field(object target, string type, string name) =>
+            (target?.GetType() ?? typeof(Plugin).Assembly.GetType("GameModeRounds." + type)).GetField(name, BindingFlags.Static | BindingFlags.Instance | BindingFlags.NonPublic).GetValue(target);
+
+        static string Hex(Color color) => $"#{(int)Math.Round(color.r * 255):X2}{(int)Math.Round(color.g * 255):X2}{(int)Math.Round(color.b * 255):X2}";
+
         static object Read(object target, string member) =>
             target.GetType().GetProperty(member, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(target);
 
@@ -228,6 +264,7 @@ namespace Host
         {
             _out.WriteLine($"phase: {Read(Read(Internal("Plugin", "Instance"), "Session"), "Phase")}   acting as: {NameOf(_network.ClientManager.Connection)}");
             _out.WriteLine($"lobby: rounds played {Internal("LobbyNetwork", "CompletedRounds")}/{Internal("LobbyNetwork", "RoundCount")}, weapon {Internal("LobbyNetwork", "WeaponName")}, winner upgrades {((bool)Internal("LobbyNetwork", "WinnerGetsUpgrade") ? "on" : "off")}");
+            _out.WriteLine($"mouse: {(PlayerCamera.MouseFree ? "free" : "locked")}, upgrade context: {UpgradeApi.Contexts.ActiveId}");
             foreach (object lobbyPlayer in (IEnumerable)Internal("LobbyNetwork", "Players"))
                 _out.WriteLine($"  {Read(lobbyPlayer, "Name")}: {((bool)Read(lobbyPlayer, "Ready") ? "ready" : "not ready")}, score {Read(lobbyPlayer, "Score")}");
             if ((int)Internal("LobbyNetwork", "ActiveDrafterClientId") >= 0)
@@ -242,6 +279,12 @@ namespace Host
                     foreach (TMP_Text text in root.GetComponentsInChildren<TMP_Text>())
                         if (text.isActiveAndEnabled && Plain(text).Length > 0 && Visible(text.transform))
                             _out.WriteLine($"  [{root.name}] {Plain(text).Replace("\n", "\n      ")}");
+            string[] seats = ((Array)Field(null, "MenuBoatLobbyAvatars", "_seats")).Cast<object>()
+                .Where(seat => ((TMP_Text)Field(seat, null, "_name")) is { } tag && tag.gameObject.activeInHierarchy)
+                .Select(seat => $"{((GameObject)Field(seat, null, "_regular")).name} {((TMP_Text)Field(seat, null, "_name")).text} ({(((GameObject)Field(seat, null, "_bean")).activeSelf ? "bean" : "regular")})").ToArray();
+            if (seats.Length > 0) _out.WriteLine("boat: " + string.Join(", ", seats));
+            var numbers = PlayerUI.Instance._onHitUI._damageTexts.Where(number => number.gameObject.activeInHierarchy).Select(number => $"{number.text} {Hex(number.color)}").ToArray();
+            if (numbers.Length > 0) _out.WriteLine("damage numbers: " + string.Join(", ", numbers));
             _out.WriteLine($"players (view of {NameOf(_network.ClientManager.Connection)}: {View()}):");
             Item weaponModel = (Item)Internal("LobbyNetwork", "SelectedWeapon");
             bool modeActive = (bool)Internal("Plugin", "IsModeActive");
@@ -253,8 +296,13 @@ namespace Host
                     .GroupBy(id => id).Select(group => $"{(UpgradeApi.Catalog.TryGet(group.Key, out var upgrade) ? upgrade.DisplayName : group.Key)} x{group.Count()}")) : "";
                 string held = player.Holding.HeldItem is Weapon weapon ? $"{weapon.GetName()} {(weapon.Melee ? "(melee)" : $"{weapon.Ammo}/{weapon.Info.MaxAmmo}")}" : player.Holding.HeldItem ? player.Holding.HeldItem.GetName() : "nothing";
                 Vector3 position = player.Transform.position;
+                Component bar = player.GetComponent(typeof(Plugin).Assembly.GetType("GameModeRounds.EnemyHealthBar"));
+                RectTransform barRoot = bar ? (RectTransform)Field(bar, null, "_root") : null;
+                string barText = barRoot && barRoot.gameObject.activeInHierarchy ? $"bar {((Image)Field(bar, null, "_fill")).fillAmount * 100f:0}%, " : "";
+                string auras = string.Join(", ", player.GetComponentsInChildren<Transform>().Where(part => part.name.StartsWith("RoundAura_"))
+                    .Select(aura => $"{aura.name["RoundAura_".Length..]} {aura.localScale.x:0.0}m"));
                 _out.WriteLine($"  {player.SteamName}: at ({position.x:0.0}, {position.y:0.0}, {position.z:0.0}), health {player.Vitals.Health}/{maxHealth}{(player.Dying.IsDead ? " (dead)" : "")}, " +
-                    $"speed {player.Movement.CurrentMoveSpeed:0.00}, statuses [{statuses}], upgrades [{upgrades}], holding {held}");
+                    $"speed {player.Movement.CurrentMoveSpeed:0.00}, size {player.Body.transform.localScale.y:0.00}, {barText}auras [{auras}], statuses [{statuses}], upgrades [{upgrades}], holding {held}");
             }
         }
 

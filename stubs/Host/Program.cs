@@ -17,9 +17,12 @@ namespace Host
         const float FrameSeconds = 1f / 60f;
         static readonly string[] PluginFiles = { "GameModeCore.dll", "UpgradeCore.dll", "StatusCore.dll", "GMMapLoader.dll", "GameModeRounds.dll" };
         static readonly Dictionary<string, NetworkConnection> Connections = new(StringComparer.OrdinalIgnoreCase);
+        static readonly HashSet<string> Beans = new(StringComparer.OrdinalIgnoreCase);
         static TextWriter _out;
         static NetworkManager _network;
-        static string _hostName;
+        static string _hostName, _arenas;
+        // One game folder per process, so that several stand-in games can run side by side.
+        static readonly string _game = Path.Combine(Path.GetTempPath(), "standin-game-" + Environment.ProcessId);
 
         static int Main(string[] args)
         {
@@ -33,14 +36,14 @@ namespace Host
             string plugins = LayOutPlugins();
             Paths.PluginPath = plugins;
             Chainloader.LoadPlugins(plugins);
-            RegisterArenas(Path.Combine(plugins, "HostArenas"));
+            RegisterArenas(_arenas = Path.Combine(plugins, "HostArenas"));
+            Steamworks.SteamFriends.SetPersonaName(_hostName);
             StandInGame.BuildScene();
             _network = new GameObject("NetworkManager").AddComponent<NetworkManager>();
             _network.ServerManager.StartConnection();
             _network.ClientManager.StartConnection();
             Connections[_hostName] = _network.ClientManager.Connection;
             StandInGame.SteamNames[_network.ClientManager.Connection.ClientId] = _hostName;
-            Steamworks.SteamFriends.SetPersonaName(_hostName);
             Step(1);
 
             using TextReader input = script != null ? new StreamReader(script) : Console.In;
@@ -51,14 +54,15 @@ namespace Host
                 if (command.Length == 0) continue;
                 _out.WriteLine("> " + command);
                 try { Run(command.Split(' ', StringSplitOptions.RemoveEmptyEntries)); }
-                catch (Exception e) when (e is not OutOfMemoryException) { _out.WriteLine("error: " + e.Message); }
+                catch (Exception e) { _out.WriteLine("error: " + (e.InnerException ?? e).Message); }
             }
+            Directory.Delete(_game, true);
             return 0;
         }
 
         static string LayOutPlugins()
         {
-            string bin = AppContext.BaseDirectory, plugins = Path.Combine(bin, "BepInEx", "plugins");
+            string bin = AppContext.BaseDirectory, plugins = Path.Combine(_game, "BepInEx", "plugins");
             Directory.CreateDirectory(Path.Combine(plugins, "GameModeRounds"));
             foreach (string file in PluginFiles) File.Copy(Path.Combine(bin, file), Path.Combine(plugins, file), true);
             string auras = Path.Combine(bin, "GameModeRounds", "rounds-auras");
