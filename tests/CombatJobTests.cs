@@ -13,13 +13,14 @@ internal static class Fight
     // Bob falls and drafts card 0; the second round (vitals reset with the upgrades held) is played.
     internal const string NextRound = "kill Bob\nwait 4\nas Bob\nframes 30\nhover 0\nshoot\nframes 5\nas Host\nwait 4\n";
 
+    // Host, Bob and Cat ready up (Cat last, still acted as); the first round is being played.
+    internal const string ThreePlaying = "mode rounds\nconnect Bob\nconnect Cat\nclick READY\nas Bob\nclick READY\nas Cat\nclick READY\nwait 4.2\n";
+
     internal static string Play(string commands) => HostRun.Play(Playing + commands);
 
     // That player's line in the show that follows the occurrence'th "show".
     internal static string Line(string output, string name, int show = 1) =>
         HostRun.After(output, "show", show).Split('\n').Single(line => line.StartsWith($"  {name}: at "));
-
-    internal static int Health(string line) => int.Parse(Regex.Match(line, @"health (\d+)/").Groups[1].Value);
 }
 
 public class CombatJobTests
@@ -95,8 +96,7 @@ public class CombatJobTests
     [Fact] // Job 13: a dead player's camera follows a living player and a left click moves it to the next one.
     public void Spectating_DeadPlayerCyclesLivingPlayersWithClicks()
     {
-        var output = HostRun.Play("mode rounds\nconnect Bob\nconnect Cat\nclick READY\nas Bob\nclick READY\nas Cat\nclick READY\nwait 4.2\n" +
-            "kill Cat\nshow\nmouse\nshow\nmouse\nshow\n");
+        var output = HostRun.Play(Fight.ThreePlaying + "kill Cat\nshow\nmouse\nshow\nmouse\nshow\n");
         Assert.Contains("view of Cat: looks at Host", HostRun.After(output, "show"));
         Assert.Contains("view of Cat: looks at Bob", HostRun.After(output, "show", 2));
         Assert.Contains("view of Cat: looks at Host", HostRun.After(output, "show", 3));

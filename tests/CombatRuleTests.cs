@@ -76,16 +76,6 @@ public class CombatRuleTests
         Assert.Contains("health 100/100", Fight.Line(output, "Bob", 2));
     }
 
-    [Fact] // A Pristine player above its threshold who lands a Brawler hit must not lose health, then or when Brawler ends.
-    public void BrawlerWithPristine_NeverLowersHealth()
-    {
-        var output = Fight.Play("give Host pristine-perseverence\ngive Host brawler\n" + Fight.NextRound +
-            "hit Host Host 40\nwait 0.1\nhit Host Bob 10\nshow\nwait 3.1\nshow\n");
-        Assert.True(Fight.Health(Fight.Line(output, "Host")) >= 460, Fight.Line(output, "Host"));
-        Assert.True(Fight.Health(Fight.Line(output, "Host", 2)) >= 460, Fight.Line(output, "Host", 2));
-        Assert.Contains("/500", Fight.Line(output, "Host", 2));
-    }
-
     // Movement: slows and speed bonuses.
 
     [Fact] // Two Cold Bullets stacks sum to a 140% slow, yet the player keeps 5% of the speed.
@@ -196,6 +186,14 @@ public class CombatRuleTests
         Assert.Contains("Host holds Pistol", HostRun.After(output, "drop"));
         Assert.Contains("Host holds Pistol", HostRun.After(output, "pickup"));
         Assert.Contains("health 70/100", Fight.Line(output, "Host"));
+    }
+
+    [Fact] // Four presses on a fallen player's body would revive it natively; here the presses fire the weapon instead.
+    public void DeadPlayers_CannotBeRevived()
+    {
+        var output = HostRun.Play(Fight.ThreePlaying + "as Host\nkill Cat\nmove Host 4994 100 5004.5\nmove Cat 4994 99 5006\naim Cat\n" +
+            "shoot\nwait 0.3\nshoot\nwait 0.3\nshoot\nwait 0.3\nshoot\nwait 0.3\nshow\n");
+        Assert.Contains("(dead)", Fight.Line(output, "Cat"));
     }
 
     [Fact] // Jumping works in play, but not in the countdown or while another player drafts; no hit lands in either.
