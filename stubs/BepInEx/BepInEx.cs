@@ -49,13 +49,6 @@ namespace BepInEx
         public DependencyFlags Flags { get; }
     }
 
-    public class PluginInfo
-    {
-        public BepInPlugin Metadata { get; internal set; }
-        public BaseUnityPlugin Instance { get; internal set; }
-        public string Location { get; internal set; }
-    }
-
     public static class Paths
     {
         // Settable by the Host: the folder the plug-ins were laid out in.
@@ -74,8 +67,6 @@ namespace BepInEx.Logging
         public void LogInfo(object data) => Write("Info", data);
         public void LogWarning(object data) => Write("Warning", data);
         public void LogError(object data) => Write("Error", data);
-        public void LogDebug(object data) => Write("Debug", data);
-        public void LogMessage(object data) => Write("Message", data);
 
         void Write(string level, object data) => Console.Out.WriteLine($"[{level,-7}:{SourceName}] {data}");
     }

@@ -15,12 +15,12 @@ namespace BepInEx.Bootstrap
     {
         static readonly ManualLogSource Log = new ManualLogSource("BepInEx");
 
-        public static Dictionary<string, PluginInfo> PluginInfos { get; } = new Dictionary<string, PluginInfo>();
+        public static Dictionary<string, BaseUnityPlugin> PluginInfos { get; } = new Dictionary<string, BaseUnityPlugin>();
 
         // Host API: every *.dll under the folder (recursive); an assembly already loaded in the process is reused.
         public static void LoadPlugins(string folder)
         {
-            var found = new SortedDictionary<string, (BepInPlugin Metadata, BepInDependency[] Dependencies, Type Type, string Location)>(StringComparer.Ordinal);
+            var found = new SortedDictionary<string, (BepInPlugin Metadata, BepInDependency[] Dependencies, Type Type)>(StringComparer.Ordinal);
             foreach (var path in Directory.GetFiles(folder, "*.dll", SearchOption.AllDirectories).OrderBy(p => p, StringComparer.Ordinal))
             {
                 AssemblyName name;
@@ -35,7 +35,7 @@ namespace BepInEx.Bootstrap
                     if (found.ContainsKey(metadata.GUID) || PluginInfos.ContainsKey(metadata.GUID))
                         Log.LogWarning($"Skipping [{metadata.Name} {metadata.Version}]: another plug-in already has the id {metadata.GUID}");
                     else
-                        found[metadata.GUID] = (metadata, type.GetCustomAttributes<BepInDependency>().ToArray(), type, path);
+                        found[metadata.GUID] = (metadata, type.GetCustomAttributes<BepInDependency>().ToArray(), type);
                 }
             }
 
@@ -52,7 +52,7 @@ namespace BepInEx.Bootstrap
 
             foreach (var guid in ordered)
             {
-                var (metadata, dependencies, type, location) = found[guid];
+                var (metadata, dependencies, type) = found[guid];
                 var missing = dependencies
                     .Where(d => (d.Flags & BepInDependency.DependencyFlags.HardDependency) != 0 && !PluginInfos.ContainsKey(d.DependencyGUID))
                     .Select(d => d.DependencyGUID).ToArray();
@@ -65,7 +65,7 @@ namespace BepInEx.Bootstrap
                 var go = new GameObject(guid);
                 try
                 {
-                    PluginInfos[guid] = new PluginInfo { Metadata = metadata, Instance = (BaseUnityPlugin)go.AddComponent(type), Location = location };
+                    PluginInfos[guid] = (BaseUnityPlugin)go.AddComponent(type);
                 }
                 catch (Exception e)
                 {

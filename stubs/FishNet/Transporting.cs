@@ -8,7 +8,7 @@ namespace FishNet.Broadcast
 
 namespace FishNet.Transporting
 {
-    public enum Channel : byte { Reliable = 0, Unreliable = 1 }
+    public enum Channel : byte { Reliable = 0 }
 
     public enum RemoteConnectionState : byte { Stopped = 0, Started = 2 }
 

@@ -19,7 +19,6 @@ namespace GMMapLoader
             DisplayName = displayName;
             BundlePath = bundlePath;
             SceneName = sceneName;
-            NetworkVersion = networkVersion;
         }
 
         public string Id { get; }
@@ -27,7 +26,6 @@ namespace GMMapLoader
         public string DisplayName { get; }
         public string BundlePath { get; }
         public string SceneName { get; }
-        public int NetworkVersion { get; }
     }
 
     public sealed class GMMapCatalog

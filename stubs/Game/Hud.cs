@@ -94,7 +94,7 @@ public static class EndGameEffects
     public static bool IsShowingEndGame;
 }
 
-public enum AudioDistance { Close, Medium, Far, Global }
+public enum AudioDistance { Global }
 
 public static class AudioManager
 {

@@ -8,9 +8,8 @@ public enum DamageType { Default, Projectile, Melee }
 
 public class Interactable : MonoBehaviour
 {
-    public bool IsHovered;
-    public virtual void Hover() => IsHovered = true;
-    public virtual void UnHover() => IsHovered = false;
+    public virtual void Hover() { }
+    public virtual void UnHover() { }
 }
 
 public class Item : Interactable
@@ -82,7 +81,6 @@ public class Weapon : Item
     public int Ammo;
     public bool IsReloading;
     public float LastShotTime = -100f;
-    public float LastShootEffectsTime = -100f;
     public bool TriggerHeld;
     float _reloadEnd;
 
@@ -145,7 +143,7 @@ public class Weapon : Item
         if (Ammo <= 0) Reload();
     }
 
-    public void ShootEffects(bool burst) => LastShootEffectsTime = Time.time;
+    public void ShootEffects(bool burst) { }
 
     void Update()
     {

@@ -30,9 +30,7 @@ public class PlayerThinking : MonoBehaviour
 
 public class DripText : MonoBehaviour
 {
-    public bool IsDripping;
-
-    public void SetDrip(bool to) => IsDripping = to;
+    public void SetDrip(bool to) { }
 }
 
 public class JournalSlot : MonoBehaviour

@@ -112,7 +112,6 @@ public class PlayerDeathCam : MonoBehaviour
 public class DeadPlayer : Interactable
 {
     public Player Player;
-    public Vector3 Force;
     public float ResurrectPercent;
     public float _resurrectPerInput = 0.25f;
 
@@ -120,7 +119,6 @@ public class DeadPlayer : Interactable
     public void Initialize(Player player, Vector3 force)
     {
         Player = player;
-        Force = force;
         transform.position += Vector3.ClampMagnitude(force * 0.05f, 1f);
     }
 

@@ -22,7 +22,6 @@ public class Projectile
 
 public class ProjectileType
 {
-    public int Id;
     public string MeshInstance;
     public float WidthRadius;
     public float Lifetime = 3f;
@@ -46,8 +45,8 @@ public class ProjectileManager : MonoBehaviour
     public uint _nextId;
     public ProjectileType[] _types =
     {
-        new ProjectileType { Id = 0, MeshInstance = "Bullet", WidthRadius = 0.05f },
-        new ProjectileType { Id = 1, MeshInstance = "Pellet", WidthRadius = 0.04f },
+        new ProjectileType { MeshInstance = "Bullet", WidthRadius = 0.05f },
+        new ProjectileType { MeshInstance = "Pellet", WidthRadius = 0.04f },
     };
 
     void Awake()

@@ -48,7 +48,7 @@ public static partial class StandInGame
         MainMenuManager menu = managers.GetComponent<MainMenuManager>();
 
         Camera menuCamera = Node("MenuCamera", null, new Vector3(0f, 2f, 0f), typeof(Camera)).GetComponent<Camera>();
-        menuCamera.tag = "MainCamera";
+        menuCamera.gameObject.tag = "MainCamera";
         menuCamera.transform.LookAt(new Vector3(0f, 1f, 8f));
         MainMenuManager.MenuCam = menuCamera;
 

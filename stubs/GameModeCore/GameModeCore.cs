@@ -13,14 +13,10 @@ namespace GameModeCore
         public GameModeDefinition(string id, string displayName, int order, GameModeStartupPolicy startupPolicy)
         {
             Id = id;
-            DisplayName = displayName;
-            Order = order;
             StartupPolicy = startupPolicy;
         }
 
         public string Id { get; }
-        public string DisplayName { get; }
-        public int Order { get; }
         public GameModeStartupPolicy StartupPolicy { get; }
     }
 

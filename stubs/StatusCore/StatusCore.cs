@@ -15,8 +15,6 @@ namespace StatusCore
         {
             Id = id;
             Name = name;
-            IconPng = iconPng;
-            Color = color;
             TickInterval = tickInterval;
             OnTick = onTick;
             OnRemoved = onRemoved;
@@ -24,8 +22,6 @@ namespace StatusCore
 
         public string Id { get; }
         public string Name { get; }
-        public byte[] IconPng { get; }
-        public Color Color { get; }
         public float TickInterval { get; }
         public Action<StatusContext> OnTick { get; }
         public Action<StatusContext, bool> OnRemoved { get; }

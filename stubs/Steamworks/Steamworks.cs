@@ -22,8 +22,6 @@ namespace Steamworks
 
         public ulong m_SteamID;
 
-        public CSteamID(ulong ulSteamID) { m_SteamID = ulSteamID; }
-
         public bool Equals(CSteamID other) => m_SteamID == other.m_SteamID;
         public override bool Equals(object other) => other is CSteamID id && Equals(id);
         public override int GetHashCode() => m_SteamID.GetHashCode();

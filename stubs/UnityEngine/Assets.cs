@@ -61,12 +61,10 @@ namespace UnityEngine
             EngineLoop.DestroyNow(this);
         }
 
-        internal static Action FindScene(string sceneName, out string path)
+        internal static Action FindScene(string sceneName)
         {
-            path = null;
             var bundle = _loaded.FirstOrDefault(b => b._scenes.ContainsKey(sceneName));
             if (bundle == null) return null;
-            path = "Assets/Scenes/" + sceneName + ".unity";
             var objects = bundle._scenes[sceneName];
             return () => Build(objects);
         }

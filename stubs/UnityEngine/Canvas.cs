@@ -1,7 +1,7 @@
 // Stand-in for Unity's Canvas, CanvasGroup, CanvasRenderer and Sprite (no engine here): plain state, nothing drawn.
 namespace UnityEngine
 {
-    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
+    public enum RenderMode { ScreenSpaceOverlay, WorldSpace }
 
     [RequireComponent(typeof(RectTransform))]
     public class Canvas : Behaviour

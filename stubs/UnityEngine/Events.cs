@@ -14,16 +14,13 @@ namespace UnityEngine.Events
         [NonSerialized] private List<Delegate> _calls = new List<Delegate>();
 
         protected void Add(Delegate call) { if (call != null) _calls.Add(call); }
-        protected void Remove(Delegate call) => _calls.Remove(call);
         protected Delegate[] Calls => _calls.ToArray();
-        public void RemoveAllListeners() => _calls.Clear();
     }
 
     [Serializable]
     public class UnityEvent : UnityEventBase
     {
         public void AddListener(UnityAction call) => Add(call);
-        public void RemoveListener(UnityAction call) => Remove(call);
         public void Invoke() { foreach (UnityAction call in Calls) call(); }
     }
 
@@ -31,7 +28,6 @@ namespace UnityEngine.Events
     public class UnityEvent<T0> : UnityEventBase
     {
         public void AddListener(UnityAction<T0> call) => Add(call);
-        public void RemoveListener(UnityAction<T0> call) => Remove(call);
         public void Invoke(T0 arg0) { foreach (UnityAction<T0> call in Calls) call(arg0); }
     }
 }

@@ -33,7 +33,6 @@ namespace UnityEngine
         }
 
         public Transform transform => _transform;
-        public GameObject gameObject => this;
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
         public bool CompareTag(string t) => tag == t;
@@ -104,7 +103,6 @@ namespace UnityEngine
                 foreach (var g in child.gameObject.Tree(includeInactive)) yield return g;
         }
 
-        public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => Tree(includeInactive).SelectMany(g => g.Live().OfType<T>()).FirstOrDefault();
         public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => Tree(includeInactive).SelectMany(g => g.Live().OfType<T>()).ToArray();
@@ -114,7 +112,6 @@ namespace UnityEngine
             for (var t = _transform; t != null; t = t._parent)
                 if (includeInactive || t.gameObject.activeInHierarchy) yield return t.gameObject;
         }
-        public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
         public T GetComponentInParent<T>(bool includeInactive) => Ancestry(includeInactive).SelectMany(g => g.Live().OfType<T>()).FirstOrDefault();
 
         public static GameObject Find(string name)

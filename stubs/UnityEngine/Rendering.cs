@@ -53,9 +53,9 @@ namespace UnityEngine
         public TextureWrapMode wrapMode { get; set; }
     }
 
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
-    public enum FilterMode { Point, Bilinear, Trilinear }
-    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
+    public enum TextureFormat { RGBA32 = 4 }
+    public enum FilterMode { Bilinear }
+    public enum TextureWrapMode { Clamp }
 
     public class Texture2D : Texture
     {
@@ -64,9 +64,7 @@ namespace UnityEngine
         {
             this.width = width;
             this.height = height;
-            format = textureFormat;
         }
-        public TextureFormat format { get; private set; }
 
         public bool LoadImage(byte[] data, bool markNonReadable = false)
         {
@@ -151,20 +149,13 @@ namespace UnityEngine
         public Color color { get => GetColor(MainColor); set => SetColor(MainColor, value); }
         public Texture mainTexture { get => GetTexture(MainTex); set => SetTexture(MainTex, value); }
 
-        public bool HasProperty(string name) => HasProperty(Shader.PropertyToID(name));
-        public bool HasProperty(int nameID) => _shader != null && _shader._properties.Contains(nameID);
+        public bool HasProperty(string name) => _shader != null && _shader._properties.Contains(Shader.PropertyToID(name));
         public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
         public void SetFloat(int nameID, float value) => _values[nameID] = value;
-        public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
-        public float GetFloat(int nameID) => _values.TryGetValue(nameID, out var v) && v is float f ? f : 0f;
-        public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
-        public void SetColor(int nameID, Color value) => _values[nameID] = value;
-        public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
-        public Color GetColor(int nameID) => _values.TryGetValue(nameID, out var v) && v is Color c ? c : Color.white;
-        public void SetTexture(string name, Texture value) => SetTexture(Shader.PropertyToID(name), value);
-        public void SetTexture(int nameID, Texture value) => _values[nameID] = value;
-        public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
-        public Texture GetTexture(int nameID) => _values.TryGetValue(nameID, out var v) ? v as Texture : null;
+        public void SetColor(string name, Color value) => _values[Shader.PropertyToID(name)] = value;
+        public Color GetColor(string name) => _values.TryGetValue(Shader.PropertyToID(name), out var v) && v is Color c ? c : Color.white;
+        public void SetTexture(string name, Texture value) => _values[Shader.PropertyToID(name)] = value;
+        public Texture GetTexture(string name) => _values.TryGetValue(Shader.PropertyToID(name), out var v) ? v as Texture : null;
         public void EnableKeyword(string keyword) => _keywords.Add(keyword);
         public void DisableKeyword(string keyword) => _keywords.Remove(keyword);
     }
@@ -174,9 +165,7 @@ namespace UnityEngine
         internal readonly Dictionary<int, object> _values = new Dictionary<int, object>();
         public void Clear() => _values.Clear();
         public void SetFloat(int nameID, float value) => _values[nameID] = value;
-        public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
         public void SetColor(int nameID, Color value) => _values[nameID] = value;
-        public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
     }
 
     public class Mesh : Object
@@ -216,12 +205,11 @@ namespace UnityEngine
         public void SetNormals(List<Vector3> inNormals) => _normals = inNormals.ToArray();
         public void SetUVs(int channel, List<Vector2> uvs) => _uvs[channel] = uvs.Select(v => (Vector3)v).ToArray();
         public void SetUVs(int channel, List<Vector3> uvs) => _uvs[channel] = uvs.ToArray();
-        public void SetTriangles(List<int> triangles, int submesh) => SetTriangles(triangles.ToArray(), submesh);
-        public void SetTriangles(int[] triangles, int submesh)
+        public void SetTriangles(List<int> triangles, int submesh)
         {
             if (submesh < 0 || submesh >= _submeshes.Count) throw new ArgumentException("Invalid submesh index.");
             if (triangles.Any(i => i < 0 || i >= _vertices.Length)) throw new ArgumentException("Mesh.SetTriangles: some indices are referencing out of bounds vertices.");
-            _submeshes[submesh] = (int[])triangles.Clone();
+            _submeshes[submesh] = triangles.ToArray();
         }
         public int[] GetTriangles(int submesh) => (int[])_submeshes[submesh].Clone();
         public void RecalculateBounds()
@@ -248,13 +236,11 @@ namespace UnityEngine
     public class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
 
     public class Renderer : Component
     {
         Material[] _materials = Array.Empty<Material>();
-        internal MaterialPropertyBlock _block;
         public bool enabled { get; set; } = true;
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
@@ -290,11 +276,7 @@ namespace UnityEngine
                 return b;
             }
         }
-        public void SetPropertyBlock(MaterialPropertyBlock properties)
-        {
-            _block = new MaterialPropertyBlock();
-            foreach (var kv in properties._values) _block._values[kv.Key] = kv.Value;
-        }
+        public void SetPropertyBlock(MaterialPropertyBlock properties) { }
     }
 
     public class MeshRenderer : Renderer { }
@@ -314,7 +296,7 @@ namespace UnityEngine
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    public enum ShadowCastingMode { Off, On }
 }
 
 namespace UnityEngine.Rendering.Universal

@@ -12,9 +12,6 @@ namespace UnityEngine.SceneManagement
         internal readonly int _handle;
         internal Scene(int handle) { _handle = handle; }
         internal SceneManager.SceneData Data { get { int h = _handle; return h == -1 ? SceneManager._dontDestroy : SceneManager._scenes.FirstOrDefault(s => s.handle == h); } }
-        public int handle => _handle;
-        public string name => Data?.name;
-        public string path => Data?.path;
         public bool isLoaded => Data != null;
         public bool IsValid() => Data != null;
         public GameObject[] GetRootGameObjects()
@@ -22,8 +19,6 @@ namespace UnityEngine.SceneManagement
             int h = _handle;
             return Object.Live<GameObject>().Where(g => g.transform._parent == null && g._sceneHandle == h).ToArray();
         }
-        public static bool operator ==(Scene a, Scene b) => a._handle == b._handle;
-        public static bool operator !=(Scene a, Scene b) => a._handle != b._handle;
         public bool Equals(Scene o) => _handle == o._handle;
         public override bool Equals(object o) => o is Scene s && Equals(s);
         public override int GetHashCode() => _handle;
@@ -31,9 +26,9 @@ namespace UnityEngine.SceneManagement
 
     public static class SceneManager
     {
-        internal sealed class SceneData { public int handle; public string name, path; }
-        internal static readonly List<SceneData> _scenes = new List<SceneData> { new SceneData { handle = 1, name = "Main", path = "Main" } };
-        internal static readonly SceneData _dontDestroy = new SceneData { handle = -1, name = "DontDestroyOnLoad", path = "" };
+        internal sealed class SceneData { public int handle; public string name; }
+        internal static readonly List<SceneData> _scenes = new List<SceneData> { new SceneData { handle = 1, name = "Main" } };
+        internal static readonly SceneData _dontDestroy = new SceneData { handle = -1, name = "DontDestroyOnLoad" };
         internal static int _activeHandle = 1;
         static int _nextHandle = 2;
 
@@ -43,11 +38,11 @@ namespace UnityEngine.SceneManagement
 
         public static void LoadScene(string sceneName, LoadSceneMode mode)
         {
-            var build = AssetBundle.FindScene(sceneName, out string path);
+            var build = AssetBundle.FindScene(sceneName);
             if (build == null) throw new ArgumentException($"Scene '{sceneName}' couldn't be loaded because it has not been added to the build settings or the AssetBundle has not been loaded.");
             if (mode == LoadSceneMode.Single)
                 foreach (var s in _scenes.ToArray()) Unload(s);
-            var data = new SceneData { handle = _nextHandle++, name = sceneName, path = path };
+            var data = new SceneData { handle = _nextHandle++, name = sceneName };
             _scenes.Add(data);
             int prev = _activeHandle;
             _activeHandle = data.handle;
@@ -62,7 +57,6 @@ namespace UnityEngine.SceneManagement
             Unload(data);
             return new AsyncOperation();
         }
-        public static AsyncOperation UnloadSceneAsync(string sceneName) => UnloadSceneAsync(GetSceneByName(sceneName));
 
         static void Unload(SceneData data)
         {
@@ -78,6 +72,5 @@ namespace UnityEngine
     public class AsyncOperation : YieldInstruction
     {
         public bool isDone => true;
-        public float progress => 1f;
     }
 }

@@ -83,7 +83,6 @@ namespace UpgradeCore
             Scope = scope;
             _iconPng = iconPng;
             BadgeColor = badgeColor;
-            Description = description;
             _detailedDescription = detailedDescription;
             _isCompatible = isCompatible;
             _acquisitionTags = acquisitionTags;
@@ -95,7 +94,6 @@ namespace UpgradeCore
         public string DisplayName { get; }
         public UpgradeScope Scope { get; }
         public Color BadgeColor { get; }
-        public string Description { get; }
         internal IReadOnlyDictionary<string, float> ParameterValues { get; }
 
         public bool HasAcquisitionTag(string tag) => Array.IndexOf(_acquisitionTags, tag) >= 0;
