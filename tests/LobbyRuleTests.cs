@@ -45,6 +45,14 @@ public class LobbyRuleTests
     }
 
     [Fact]
+    public void Lobby_LeavesOutAConnectionTheCoreHasNotValidated()
+    {
+        var output = Play(Lobby + "connect Eve pending\nshow\n" + ReadyAll + "frames 10\nshow\n");
+        Assert.DoesNotMatch(@"Eve|Player 2", After(output, "show"));
+        Assert.Contains("phase: Countdown", After(output, "show", 2));
+    }
+
+    [Fact]
     public void Disconnect_LeaverDropsFromTheLobby()
     {
         var output = Play(Lobby + "connect Cid\n" + ReadyAll + "show\nleave Cid\nframes 10\nshow\n");

@@ -121,9 +121,9 @@ namespace FishNet.Managing
         }
 
         // Host API: a new authenticated connection (the local client's is the first, ClientId 0).
-        public NetworkConnection AddRemoteClient()
+        public NetworkConnection AddRemoteClient(bool authenticated = true)
         {
-            var connection = new NetworkConnection(_nextClientId++) { IsAuthenticated = true };
+            var connection = new NetworkConnection(_nextClientId++) { IsAuthenticated = authenticated };
             Clients[connection.ClientId] = connection;
             OnRemoteConnectionState?.Invoke(connection, new RemoteConnectionStateArgs(RemoteConnectionState.Started));
             return connection;

@@ -34,7 +34,7 @@ namespace Host
                     if (LobbyOpen) foreach (var (name, connection) in Connections.ToArray()) if (name != _hostName) Join(name, connection);
                     break;
                 case "mode" when rest == "off": GameModeApi.Deselect(); break;
-                case "connect": Connect(words[1], words.Length > 2 && words[2] == "bean"); break;
+                case "connect": Connect(words[1], words.Length > 2 && words[2] == "bean", words.Length < 3 || words[2] != "pending"); break;
                 case "arenas" when rest == "missing":
                     foreach (string bundle in System.IO.Directory.GetFiles(_arenas)) System.IO.File.Delete(bundle);
                     _out.WriteLine("the arena bundles are gone");
@@ -137,16 +137,16 @@ namespace Host
         static Player PlayerOf(string name) =>
             PlayerManager.Players.FirstOrDefault(player => player && player.Owner == Connection(name)) ?? throw new ArgumentException(name + " has no player in the game");
 
-        static void Connect(string name, bool bean)
+        static void Connect(string name, bool bean, bool authenticated)
         {
             if (bean) Beans.Add(name);
             if (Connections.ContainsKey(name)) throw new ArgumentException(name + " is already connected");
             if (!_network.ServerManager.Started) throw new ArgumentException("no server is running");
-            NetworkConnection connection = _network.ServerManager.AddRemoteClient();
+            NetworkConnection connection = _network.ServerManager.AddRemoteClient(authenticated);
             Connections[name] = connection;
             StandInGame.SteamNames[connection.ClientId] = name;
             if (!MainMenuManager.IsInMenu) StandInGame.SpawnPlayer(connection, name);
-            if (LobbyOpen) Join(name, connection);
+            if (LobbyOpen && authenticated) Join(name, connection);
             _out.WriteLine($"{name} connected as client {connection.ClientId}");
         }
 
