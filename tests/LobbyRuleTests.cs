@@ -53,6 +53,15 @@ public class LobbyRuleTests
     }
 
     [Fact]
+    public void RoundWeapon_IsNotForcedIntoAFullInventory()
+    {
+        var output = Play("connect Bob\nclick NEW GAME\nclick CREATE SERVER\nspawn Shotgun\npickup\nspawn SMG\npickup\nspawn Sniper\npickup\n"
+            + "mode rounds\n" + ReadyAll + "wait 5\nkill Bob\nwait 4\nas Bob\nhover 0\nshoot\nframes 5\nshow\n");
+        Assert.Contains("Could not give Pistol to Host: inventory is full.", output);
+        Assert.Contains("Equipped Pistol for Bob", After(output, "frames 5"));
+    }
+
+    [Fact]
     public void Disconnect_LeaverDropsFromTheLobby()
     {
         var output = Play(Lobby + "connect Cid\n" + ReadyAll + "show\nleave Cid\nframes 10\nshow\n");
