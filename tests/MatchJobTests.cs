@@ -81,7 +81,8 @@ public class MatchJobTests
     {
         var output = Play(Lobby + "click Rounds <\nclick Rounds <\ntoggle Winner\n" + ReadyAll + "wait 4.5\nkill Bob\nshow\n"
             + "wait 4\nas Bob\nframes 30\nhover 0\nshoot\nshow\nas Host\nframes 30\nhover 0\nshoot\nwait 4.5\n"
-            + "kill Bob\n" + Draft("Bob", "Host") + "kill Bob\nframes 5\nshow\nclick RETURN TO MENU\nframes 5\nshow\n");
+            + "kill Bob\n" + Draft("Bob", "Host") + "kill Bob\nframes 5\nshow\nclick RETURN TO MENU\nframes 5\nshow\n"
+            + Again + "click Rounds <\nclick Rounds <\n" + ReadyAll + "wait 4.5\nkill Host\n" + Draft("Host") + "kill Host\n" + Draft("Host") + "kill Host\nframes 5\nshow\n");
         Assert.Contains("Host: ready, score 1", After(output, "show"));
         Assert.Contains("draft: Host chooses", After(output, "show", 2));
         var results = After(output, "show", 3);
@@ -89,8 +90,23 @@ public class MatchJobTests
         Assert.Contains("MATCH COMPLETE — 3/3 ROUNDS", results);
         Assert.Matches(@"WINNER: Host\n +Host: 3 wins\n +Bob: 0 wins", results);
         var menu = After(output, "show", 4);
-        Assert.Contains("[MenuCanvas] NEW GAME", menu);
+        Assert.Contains("phase: Inactive", menu);
+        Assert.Contains("upgrade context: LanvoRo.UpgradeCore/default", menu);
+        Assert.Contains("[MenuCanvas] MAIN MENU\n  [MenuCanvas] NEW GAME\n", menu);
         Assert.DoesNotContain("WINNER", menu);
+        AssertFreshLobby(After(output, "show", 5));
+        Assert.Matches(@"WINNER: Bob\n +Bob: 3 wins\n +Host: 0 wins", After(output, "show", 6));
+    }
+
+    // From the main menu: select the mode, host a new game and let Bob in.
+    const string Again = "mode rounds\nclick NEW GAME\nclick CREATE SERVER\nconnect Bob\nshow\n";
+
+    static void AssertFreshLobby(string show)
+    {
+        Assert.Contains("phase: Lobby", show);
+        Assert.Contains("lobby: rounds played 0/5", show);
+        Assert.Matches(@"  Host: not ready, score 0\n  Bob: not ready, score 0\n", show);
+        Assert.Contains("[MenuCanvas] FISHY ROUNDS", show);
     }
 
     [Fact]
@@ -121,6 +137,15 @@ public class MatchJobTests
         Assert.DoesNotContain("FISHY ROUNDS", off);
         Assert.Matches(@"Host: .*upgrades \[\], holding nothing", off);
         Assert.Matches(@"Bob: .*upgrades \[\], holding nothing", off);
+
+        var back = Play(Lobby + "click READY\nclick BACK\nframes 5\nshow\n" + Again + "mode off\nframes 2\nshow\n");
+        Assert.Contains("phase: Inactive", After(back, "show"));
+        Assert.Contains("[MenuCanvas] NEW GAME\n", After(back, "show"));
+        AssertFreshLobby(After(back, "show", 2));
+        var panel = After(back, "show", 3);
+        Assert.Contains("phase: Inactive", panel);
+        Assert.Contains("[MenuCanvas] CREATE SERVER\n", panel);
+        Assert.DoesNotContain("FISHY ROUNDS", panel);
     }
 
     [Fact]

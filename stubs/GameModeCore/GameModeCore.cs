@@ -71,7 +71,8 @@ namespace GameModeCore
 
         internal static void RefreshStartup()
         {
-            if (!IsManagedStartupReady) _readyRaised = false;
+            // A managed game that was ready and whose server or client stopped has been left: the selection ends with it.
+            if (!IsManagedStartupReady) { if (_readyRaised) Deselect(); }
             else if (!_readyRaised)
             {
                 _readyRaised = true;

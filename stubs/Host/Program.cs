@@ -39,6 +39,8 @@ namespace Host
             RegisterArenas(_arenas = Path.Combine(plugins, "HostArenas"));
             Steamworks.SteamFriends.SetPersonaName(_hostName);
             StandInGame.BuildScene();
+            // The host clicked NEW GAME and hosts from the new-game screen.
+            UnityEngine.Object.FindAnyObjectByType<ButtonManager>().NewGameButton();
             _network = new GameObject("NetworkManager").AddComponent<NetworkManager>();
             _network.ServerManager.StartConnection();
             _network.ClientManager.StartConnection();
