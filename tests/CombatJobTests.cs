@@ -64,6 +64,7 @@ public class CombatJobTests
         var output = Fight.Play("give Host leech\nhit Bob Host 40\nhit Host Bob 40\nshow\n");
         Assert.Contains("health 90/130", Fight.Line(output, "Host"));
         Assert.Contains("health 60/100", Fight.Line(output, "Bob"));
+        Assert.Contains("health bar: 69%\n", HostRun.After(output, "show"));
     }
 
     [Fact] // Job 10: a Cold Bullets hit slows the victim's sprint and walk by 70% for 3 s.

@@ -36,7 +36,7 @@ public class MatchJobTests
     [Fact]
     public void Job03_LobbyMenuShowsFishyRoundsAndTheHostsSettings()
     {
-        var output = Play(Lobby + "show\nclick Weapon >\nclick Rounds >\ntoggle Winner\nclick READY\nshow\n");
+        var output = Play(Lobby + "show\nclick Weapon >\nclick Rounds >\ntoggle Winner\nclick READY\nshow\nsteam lobby\nclick INVITE\n");
         var before = After(output, "show");
         foreach (var text in new[] { "FISHY ROUNDS", "Weapon", "Pistol", "Rounds", "5", "Winner Upgrades", "BACK", "READY" })
             Assert.Contains($"[MenuCanvas] {text}\n", before);
@@ -47,6 +47,7 @@ public class MatchJobTests
         Assert.Contains("[MenuCanvas] 6\n", after);
         Assert.Contains("[MenuCanvas] NOT READY\n", after);
         Assert.Contains("Host: ready", after);
+        Assert.Contains("[Steam] Invite overlay opened for lobby 109775240917155841", After(output, "click INVITE"));
     }
 
     [Fact]
@@ -138,7 +139,7 @@ public class MatchJobTests
         Assert.Matches(@"Host: .*upgrades \[\], holding nothing", off);
         Assert.Matches(@"Bob: .*upgrades \[\], holding nothing", off);
 
-        var back = Play(Lobby + "click READY\nclick BACK\nframes 5\nshow\n" + Again + "mode off\nframes 2\nshow\n");
+        var back = Play(Lobby + "steam lobby\nclick READY\nclick BACK\nframes 5\nshow\n" + Again + "mode off\nframes 2\nshow\n");
         Assert.Contains("phase: Inactive", After(back, "show"));
         Assert.Contains("[MenuCanvas] NEW GAME\n", After(back, "show"));
         AssertFreshLobby(After(back, "show", 2));
@@ -146,6 +147,12 @@ public class MatchJobTests
         Assert.Contains("phase: Inactive", panel);
         Assert.Contains("[MenuCanvas] CREATE SERVER\n", panel);
         Assert.DoesNotContain("FISHY ROUNDS", panel);
+        Assert.DoesNotContain("INVITE", After(back, "show", 2));
+
+        var quit = Play(Playing + "quit\nshow\n");
+        Assert.Contains("phase: Inactive", After(quit, "show"));
+        Assert.Contains("mouse: free, upgrade context: LanvoRo.UpgradeCore/default", After(quit, "show"));
+        Assert.DoesNotContain("[Error", quit);
     }
 
     [Fact]

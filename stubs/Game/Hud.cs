@@ -167,6 +167,17 @@ public class PlayerTutorial : MonoBehaviour
     }
 }
 
+// The local player's health bar, filled from HealthPercent.
+public class PlayerHealthBar : MonoBehaviour
+{
+    public Image _fill;
+
+    void Update()
+    {
+        if (Player.LocalPlayer) _fill.fillAmount = Player.LocalPlayer.Vitals.HealthPercent;
+    }
+}
+
 public class PlayerCamera : MonoBehaviour
 {
     public static bool MouseFree = true;

@@ -26,6 +26,7 @@ public class ButtonManager : MonoBehaviour
         foreach (Player player in PlayerManager.Players.ToArray()) StandInGame.DespawnPlayer(player);
         FishNet.InstanceFinder.ClientManager?.StopConnection();
         FishNet.InstanceFinder.ServerManager?.StopConnection();
+        SteamManager.CurrentLobbyID = Steamworks.CSteamID.Nil;
         _newGameScreen.SetActive(false);
         MainMenuManager.EnterMenu();
     }

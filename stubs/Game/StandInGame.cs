@@ -121,6 +121,10 @@ public static partial class StandInGame
         ui._islandWarning = Label("IslandWarning", hud, "Turn back! You are drifting away from the island.", Top, new Vector2(0f, -160f), new Vector2(900f, 50f)).gameObject;
         ui._islandWarning.SetActive(false);
 
+        RectTransform healthBar = Ui("PlayerHealthBar", hud, Vector2.zero, Vector2.zero, new Vector2(40f, 40f), new Vector2(300f, 24f), typeof(CanvasRenderer), typeof(Image), typeof(PlayerHealthBar));
+        healthBar.GetComponent<Image>().color = new Color(0.1f, 0.1f, 0.1f, 0.8f);
+        healthBar.GetComponent<PlayerHealthBar>()._fill = Ui("Fill", healthBar, Vector2.zero, Vector2.one, Vector2.zero, Vector2.zero, typeof(CanvasRenderer), typeof(Image)).GetComponent<Image>();
+
         ui._onHitUI = Ui("DamageNumbers", hud, Vector2.zero, Vector2.one, Vector2.zero, Vector2.zero, typeof(OnHitUI)).GetComponent<OnHitUI>();
         for (int i = 0; i < 10; i++)
         {

@@ -22,6 +22,8 @@ namespace Host
 {
     static partial class Program
     {
+        static int _steamLobbies;
+
         static void Run(string[] words)
         {
             Sync();
@@ -52,6 +54,18 @@ namespace Host
                     SteamFriends.SetPersonaName(NameOf(Connection(rest)));
                     _out.WriteLine("acting as " + NameOf(Connection(rest)));
                     break;
+                case "steam" when rest == "lobby":
+                    if (!_network.ServerManager.Started) throw new ArgumentException("no server is running");
+                    // A Steam lobby id: the lobby account type in the high bits, then a new number.
+                    SteamManager.CurrentLobbyID = new CSteamID { m_SteamID = 0x0186000000000000UL + (ulong)++_steamLobbies };
+                    _out.WriteLine("the server has Steam lobby " + SteamManager.CurrentLobbyID);
+                    break;
+                case "quit":
+                    EngineLoop.Quit();
+                    // The closed window gives the cursor back.
+                    PlayerCamera.ToggleMouse(true);
+                    _out.WriteLine("the game closed");
+                    return;
                 case "leave": Leave(rest); break;
                 case "click": Click(rest); break;
                 case "toggle": Toggle(rest); break;
@@ -262,9 +276,10 @@ namespace Host
 
         static void Show()
         {
-            _out.WriteLine($"phase: {Read(Read(Internal("Plugin", "Instance"), "Session"), "Phase")}   acting as: {NameOf(_network.ClientManager.Connection)}");
+            _out.WriteLine($"phase: {Read(Read(_plugin, "Session"), "Phase")}   acting as: {NameOf(_network.ClientManager.Connection)}");
             _out.WriteLine($"lobby: rounds played {Internal("LobbyNetwork", "CompletedRounds")}/{Internal("LobbyNetwork", "RoundCount")}, weapon {Internal("LobbyNetwork", "WeaponName")}, winner upgrades {((bool)Internal("LobbyNetwork", "WinnerGetsUpgrade") ? "on" : "off")}");
             _out.WriteLine($"mouse: {(PlayerCamera.MouseFree ? "free" : "locked")}, upgrade context: {UpgradeApi.Contexts.ActiveId}");
+            if (UnityEngine.Object.FindAnyObjectByType<PlayerHealthBar>() is { } healthBar) _out.WriteLine($"health bar: {healthBar._fill.fillAmount * 100f:0}%");
             foreach (object lobbyPlayer in (IEnumerable)Internal("LobbyNetwork", "Players"))
                 _out.WriteLine($"  {Read(lobbyPlayer, "Name")}: {((bool)Read(lobbyPlayer, "Ready") ? "ready" : "not ready")}, score {Read(lobbyPlayer, "Score")}");
             if ((int)Internal("LobbyNetwork", "ActiveDrafterClientId") >= 0)

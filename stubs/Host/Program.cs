@@ -21,6 +21,7 @@ namespace Host
         static TextWriter _out;
         static NetworkManager _network;
         static string _hostName, _arenas;
+        static Plugin _plugin;
         // One game folder per process, so that several stand-in games can run side by side.
         static readonly string _game = Path.Combine(Path.GetTempPath(), "standin-game-" + Environment.ProcessId);
 
@@ -36,6 +37,7 @@ namespace Host
             string plugins = LayOutPlugins();
             Paths.PluginPath = plugins;
             Chainloader.LoadPlugins(plugins);
+            _plugin = (Plugin)Chainloader.PluginInfos[Plugin.ModeId];
             RegisterArenas(_arenas = Path.Combine(plugins, "HostArenas"));
             Steamworks.SteamFriends.SetPersonaName(_hostName);
             StandInGame.BuildScene();

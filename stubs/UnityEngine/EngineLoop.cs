@@ -170,6 +170,14 @@ namespace UnityEngine
             _coroutines.RemoveAll(c => c._done);
         }
 
+        // Host API: the application closes as Unity's does: every object is destroyed, running OnDisable and OnDestroy.
+        public static void Quit()
+        {
+            foreach (var go in Object.Live<GameObject>().Where(go => go.transform._parent == null).ToList())
+                if (!go._destroyed) DestroyNow(go);
+            Object._all.RemoveAll(o => o._destroyed);
+        }
+
         internal static void QueueDestroy(Object obj, float delay) => _destroyQueue.Add((obj, Time.time + delay));
 
         static void FlushDestroys()
