@@ -37,7 +37,7 @@ namespace Host
             string plugins = LayOutPlugins();
             Paths.PluginPath = plugins;
             Chainloader.LoadPlugins(plugins);
-            _plugin = (Plugin)Chainloader.PluginInfos[Plugin.ModeId];
+            _plugin = (Plugin)Chainloader.PluginInfos[Plugin.Id];
             RegisterArenas(_arenas = Path.Combine(plugins, "HostArenas"));
             Steamworks.SteamFriends.SetPersonaName(_hostName);
             StandInGame.BuildScene();

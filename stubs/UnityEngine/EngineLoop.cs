@@ -175,7 +175,6 @@ namespace UnityEngine
         {
             foreach (var go in Object.Live<GameObject>().Where(go => go.transform._parent == null).ToList())
                 if (!go._destroyed) DestroyNow(go);
-            Object._all.RemoveAll(o => o._destroyed);
         }
 
         internal static void QueueDestroy(Object obj, float delay) => _destroyQueue.Add((obj, Time.time + delay));
