@@ -45,7 +45,10 @@ namespace GameModeRounds
             }
             // If the card cannot be built, it stays hidden and creation is retried on every later
             // show. WarnOnce keeps that retry from flooding the log.
-            if (!_root && !TryCreate()) return;
+            // A build that throws leaves a half-built clone, which is destroyed so the next show
+            // builds again.
+            try { if (!_root && !TryCreate()) return; }
+            catch (System.Exception error) { Dispose(); WarnOnce(error.Message); return; }
             _root.gameObject.SetActive(true);
             UpdateContent();
         }
@@ -203,7 +206,7 @@ namespace GameModeRounds
             // In the draft the ready button is the third upgrade slot, so it is shown only when
             // there are at least three choices.
             _readyButton.gameObject.SetActive(lobby || (draft && LobbyNetwork.UpgradeChoices.Length > 2));
-            _readyButton.interactable = lobby ? LobbyNetwork.HasLocalConnection : true;
+            _readyButton.interactable = lobby ? LobbyNetwork.HasLocalConnection : !draft || LobbyNetwork.CanLocalChooseUpgrade;
             // The fourth and fifth buttons exist only for draft choices and are hidden in the
             // lobby.
             ConfigureOption(_fourthUpgradeButton, _fourthUpgradeLabel, 3, false, draft, string.Empty);

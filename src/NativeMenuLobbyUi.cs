@@ -43,8 +43,9 @@ internal sealed class NativeMenuLobbyUi : IDisposable
         }
 
         // The clone is built only when none exists. If building fails, the lobby stays hidden and
-        // the native menu is left as it was.
-        if (!_root && !TryCreate()) return;
+        // the native menu is left as it was; a build that throws has its half-built clone removed.
+        try { if (!_root && !TryCreate()) return; }
+        catch (Exception error) { Reset(); WarnOnce(error.Message); return; }
         // Runs on every show, not only after creation, so the source panel stays hidden each time
         // the lobby appears.
         _sourcePanel.SetActive(false);

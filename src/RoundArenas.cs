@@ -17,6 +17,7 @@ static class RoundArenas
     static readonly List<Transform> SpawnPoints = new();
     static Action<bool, string> _loaded;
     static GameObject _root;
+    static GameObject _offsetRoot;
 
     internal static void Initialize()
     {
@@ -142,9 +143,10 @@ static class RoundArenas
         GameObject arenaRoot = FindArenaRoot();
         if (!arenaRoot) { error = "Loaded arena does not contain a root named 'GameModeRoundsArena'."; return false; }
 
-        // The offset applies only to a new root, so preparing the same arena twice does not move
-        // it twice.
-        if (_root != arenaRoot) arenaRoot.transform.position += ArenaOffset;
+        // The offset applies only to a root not moved before, so preparing the same arena twice,
+        // even after the remembered root was cleared, does not move it twice.
+        if (_offsetRoot != arenaRoot) arenaRoot.transform.position += ArenaOffset;
+        _offsetRoot = arenaRoot;
         _root = arenaRoot;
         SpawnPoints.Clear();
 

@@ -364,7 +364,12 @@ internal static class RoundProjectileEffects
         }
     }
 
-    private static void OnClientShot(RoundShotBroadcast message, Channel channel) => ApplyShot(message);
+    // The sender applied its own shot before sending; its relayed echo is skipped, since once the
+    // projectile is gone it would sit in Pending for good.
+    private static void OnClientShot(RoundShotBroadcast message, Channel channel)
+    {
+        if (!Player.LocalPlayer || Player.LocalPlayer.ObjectId != message.OwnerObjectId) ApplyShot(message);
+    }
 
     private static void OnServerShot(NetworkConnection connection,
         RoundShotBroadcast message, Channel channel)
