@@ -56,7 +56,7 @@ internal static class LobbyNetwork
     private static readonly Action<FishNet.Connection.NetworkConnection, LobbySnapshotRequest, Channel> ServerSnapshotHandler = OnServerSnapshot;
     private static bool _clientRegistered;
     private static bool _serverRegistered;
-    private static int _roundCount = 5;
+    private static int _roundCount = RoundSession.DefaultRoundCount;
     private static int _completedRounds;
     private static byte _weaponIndex;
     private static bool _winnerGetsUpgrade;
@@ -73,7 +73,7 @@ internal static class LobbyNetwork
     private static Item? _draftWeapon;
 
     internal static LobbyPlayer[] Players { get; private set; } = [];
-    internal static int RoundCount { get; private set; } = 5;
+    internal static int RoundCount { get; private set; } = RoundSession.DefaultRoundCount;
     internal static int CompletedRounds { get; private set; }
     internal static byte WeaponIndex { get; private set; }
     internal static bool WinnerGetsUpgrade { get; private set; }
@@ -280,7 +280,7 @@ internal static class LobbyNetwork
         else
             RoundWeaponByClientId.Clear();
         Players = [];
-        RoundCount = 5;
+        RoundCount = RoundSession.DefaultRoundCount;
         CompletedRounds = 0;
         WeaponIndex = 0;
         WinnerGetsUpgrade = false;
@@ -292,7 +292,7 @@ internal static class LobbyNetwork
         UpgradeChoices = [];
         CountdownEndTick = 0;
         CountdownTarget = RoundCountdownTarget.None;
-        _roundCount = 5;
+        _roundCount = RoundSession.DefaultRoundCount;
         _completedRounds = 0;
         _weaponIndex = 0;
         _winnerGetsUpgrade = false;
@@ -392,7 +392,7 @@ internal static class LobbyNetwork
     {
         if (!Plugin.IsLobbyOpen || !IsValidated(connection)
             || !connection.IsLocalClient) return;
-        _roundCount = Math.Clamp(message.RoundCount, 3, 15);
+        _roundCount = Math.Clamp(message.RoundCount, MinimumRounds, MaximumRounds);
         _weaponIndex = (byte)Math.Min(message.WeaponIndex, WeaponNames.Length - 1);
         _winnerGetsUpgrade = message.WinnerGetsUpgrade;
         ReadyByClientId.Clear();
@@ -673,7 +673,7 @@ internal static class LobbyNetwork
             || !Plugin.IsModeActive
             || Plugin.Instance.Session.Phase != RoundPhase.Playing
             || _roundArmed
-            || MatchClientIds.Count < 2)
+            || MatchClientIds.Count < MinimumPlayersToStart)
             return;
         var players = MatchPlayers();
         if (players.Length != MatchClientIds.Count || players.Any(player => player.Dying.IsDead))

@@ -151,7 +151,7 @@ static class RoundArenas
         SpawnPoints.Clear();
 
         Transform spawnRoot = arenaRoot.transform.Find("SpawnPoints");
-        if (!spawnRoot || spawnRoot.childCount < 4)
+        if (!spawnRoot || spawnRoot.childCount < GameModeRoundsArenaApi.RequiredSpawnPoints)
         {
             error = "Loaded arena requires at least 4 spawn points under 'SpawnPoints'.";
             ClearLocalArena();
