@@ -762,8 +762,7 @@ internal static class LobbyNetwork
 
         var survivors = MatchPlayers().Where(player => player.Dying.IsDead);
         if (_winnerGetsUpgrade) survivors = survivors.Append(winner);
-        var drafters = survivors.ToArray();
-        BeginDraftCountdown(drafters);
+        BeginDraftCountdown(survivors.ToArray());
         Plugin.Log.LogInfo($"{winner.SteamName} won round {_completedRounds}/{_roundCount} "
                            + $"(score {ScoreByClientId[winnerClientId]}); started the upgrade draft countdown.");
     }
@@ -795,9 +794,8 @@ internal static class LobbyNetwork
             DraftChoicesByClientId[clientId] = choices;
             DraftOrder.Add(clientId);
         }
-        var drafters = DraftOrder.Count;
         _draftPlacementTick = InstanceFinder.TimeManager.Tick + 1;
-        return drafters;
+        return DraftOrder.Count;
     }
 
     private static void PreparePlayersForDraft()
@@ -808,8 +806,7 @@ internal static class LobbyNetwork
             if (player.Dying.IsDead)
             {
                 var body = player.Dying.DeadPlayer ? player.Dying.DeadPlayer!.transform : player.Transform;
-                var position = body.position;
-                Server.Instance.RpcLogic___RespawnPlayer___2210451296(player, position, body.rotation);
+                Server.Instance.RpcLogic___RespawnPlayer___2210451296(player, body.position, body.rotation);
             }
             RemoveRoundWeapon(player.Owner.ClientId);
         }

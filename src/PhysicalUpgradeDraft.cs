@@ -208,7 +208,6 @@ internal sealed class PhysicalUpgradeDraft : IDisposable
     {
         var cardObject = new GameObject($"Card_{index}_{choice.Id}",
             typeof(MeshFilter), typeof(MeshRenderer), typeof(BoxCollider));
-        cardObject.name = $"Card_{index}_{choice.Id}";
         var filter = cardObject.GetComponent<MeshFilter>();
         var cardMesh = CreateChamferedBoxMesh(CardWidth, CardHeight, CardDepth, CardChamfer);
         filter.sharedMesh = cardMesh;

@@ -268,7 +268,7 @@ namespace GameModeRounds
         /// exactly 200 through 203.
         /// </summary>
         internal static bool IsStatusDamageType(DamageType type)
-            => (uint)(int)type - 200 <= 3;
+            => (uint)type - 200 <= 3;
         internal static bool TryShowStatusDamageNumber(Player target, Vector3 position, int damage, DamageType type)
         {
             if (!TryGetStatusColor(type, out var color)) return false;

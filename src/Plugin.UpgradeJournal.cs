@@ -130,7 +130,7 @@ namespace GameModeRounds {
             // The card takes the slot's layer, including all children.
             SetLayer(card.Transform, filter.gameObject.layer);
             Cards.Add(card);
-            AccumulateViewportBounds(((Component)card.Transform).GetComponent<Renderer>().bounds);
+            AccumulateViewportBounds(card.Transform.GetComponent<Renderer>().bounds);
             // The viewport is fitted once the last card of the page is placed. On an empty page
             // this never happens, so the viewport stays disabled.
             if (Cards.Count == CardsOnPage) FitViewportToCards();
@@ -276,7 +276,7 @@ namespace GameModeRounds {
         private static int IndexOf(JournalSlot slot) {
             for (int index = 0; index < _slots.Count; index++) {
                 // Compares with UnityEngine.Object equality.
-                if ((UnityEngine.Object)_slots[index] == (UnityEngine.Object)slot) return index;
+                if (_slots[index] == slot) return index;
             }
             return -1;
         }

@@ -32,12 +32,10 @@ internal static class RoundHitTriggeredServerPatch
     private static void Prefix(Player __0, ref int __1, Player __5, out HitState __state)
     {
         // Health is read before the stock hit lands. A missing player counts as 0.
-        int healthBefore = __0 ? __0.Vitals.Health : 0;
-        __state = new HitState();
+        __state = new HitState { HealthBefore = __0 ? __0.Vitals.Health : 0 };
         __1 = PlayerUpgradeEffects.ImmediateDamage(__0, __5, __1,
             out __state.DeferredDamage, out __state.PoisonDuration, out __state.ParasiteDuration,
             out __state.DecayDamage, out __state.DecayDuration);
-        __state.HealthBefore = healthBefore;
     }
 
     /// <summary>

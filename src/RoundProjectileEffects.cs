@@ -445,7 +445,7 @@ internal static class RoundProjectileEffects
         var order = UpgradeAcquisitionOrder.For(weapon.Holder, weapon);
         var id = LatestHitEffect(order);
         if (id == null || !WeaponUpgradeEffects.TryResolve(weapon, id,
-                out var upgrade) || !UpgradeCore.UpgradeApi.Catalog.TryGet(id, out var definition))
+                out _) || !UpgradeCore.UpgradeApi.Catalog.TryGet(id, out var definition))
             return 0;
         return PackColor(definition.BadgeColor);
     }
