@@ -760,9 +760,9 @@ internal static class LobbyNetwork
             return;
         }
 
-        var survivors = MatchPlayers().Where(player => player.Dying.IsDead);
-        if (_winnerGetsUpgrade) survivors = survivors.Append(winner);
-        BeginDraftCountdown(survivors.ToArray());
+        var drafters = MatchPlayers().Where(player => player.Dying.IsDead);
+        if (_winnerGetsUpgrade) drafters = drafters.Append(winner);
+        BeginDraftCountdown(drafters.ToArray());
         Plugin.Log.LogInfo($"{winner.SteamName} won round {_completedRounds}/{_roundCount} "
                            + $"(score {ScoreByClientId[winnerClientId]}); started the upgrade draft countdown.");
     }
@@ -1212,25 +1212,25 @@ internal static class LobbyNetwork
 
     private static void Validate()
     {
-        var readyPlayers = new[]
+        var partlyReadyPlayers = new[]
         {
             new LobbyPlayer(1, "One", true, new LobbyAppearance()),
             new LobbyPlayer(2, "Two", false, new LobbyAppearance()),
         };
-        var readyThreePlayers = readyPlayers.Append(new LobbyPlayer(
+        var partlyReadyThreePlayers = partlyReadyPlayers.Append(new LobbyPlayer(
             3,
             "Three",
             false,
             new LobbyAppearance())).ToArray();
-        if (CanStart(readyPlayers)
+        if (CanStart(partlyReadyPlayers)
             || CanStart([new LobbyPlayer(1, "Solo", true, new LobbyAppearance())])
-            || !CanStart(readyPlayers.Select(player => player with { Ready = true }).ToArray())
+            || !CanStart(partlyReadyPlayers.Select(player => player with { Ready = true }).ToArray())
             || WeaponNames[0] != DraftWeaponName
             || !HasMatchEnded(5, 5)
             || HasMatchEnded(4, 5)
-            || !HasNewLobbyPlayer(readyPlayers, readyThreePlayers)
-            || HasNewLobbyPlayer([], readyPlayers)
-            || HasNewLobbyPlayer(readyPlayers, readyPlayers)
+            || !HasNewLobbyPlayer(partlyReadyPlayers, partlyReadyThreePlayers)
+            || HasNewLobbyPlayer([], partlyReadyPlayers)
+            || HasNewLobbyPlayer(partlyReadyPlayers, partlyReadyPlayers)
             || NextDrafter([7, 3]) != 7
             || NextDrafter([]) != -1
             || SelectedWeaponIndex(true, 3, 1) != 3

@@ -71,11 +71,11 @@ internal sealed class NativeMenuLobbyUi : IDisposable
         var canvas = UnityEngine.Object.FindAnyObjectByType<CanvasManager>();
         if (!buttons || !canvas) { WarnOnce("Could not find the native menu managers for the pre-spawn lobby."); return false; }
         var source = (GameObject)DifficultyTextField.GetValue(buttons);
-        var multiplayerButton = (Button)CreateButtonField.GetValue(buttons);
+        var createServerButton = (Button)CreateButtonField.GetValue(buttons);
         var sourceToggle = (Toggle)FriendlyFireToggleField.GetValue(buttons);
         var mainCanvas = (CanvasGroup)MainMenuCanvasField.GetValue(canvas);
         var sourceText = source.GetComponent<TextMeshProUGUI>();
-        var panelRoot = FindSharedAncestor(source.transform, multiplayerButton.transform);
+        var panelRoot = FindSharedAncestor(source.transform, createServerButton.transform);
         // The clone is taken from the parent of the shared ancestor, so that parent must be a
         // RectTransform. FindSharedAncestor throws instead of returning false.
         if (!sourceText || !mainCanvas || panelRoot.parent is not RectTransform sourcePanel)

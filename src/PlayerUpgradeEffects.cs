@@ -230,18 +230,18 @@ namespace GameModeRounds
         /// </summary>
         internal static void Validate()
         {
-            var maximum = HealthAfterDamage(180, 20, 180);
+            var damaged = HealthAfterDamage(180, 20, 180);
             var healed = HealthAfterHeal(160, 75, 180);
             var split = SplitDamage(70, 3);
             var unsplit = SplitDamage(70, 0);
             var ticks = DistributeDamage(2, 12);
             var above = IsAbovePristineThreshold(451, 500, 0.9f);
             var atBoundary = IsAbovePristineThreshold(450, 500, 0.9f);
-            if (maximum != 160 || healed != 180 ||
+            if (damaged != 160 || healed != 180 ||
                 ScaledDamage(1, 0.1f) != 1 || ScaledDamage(0, 1) != 0 ||
                 split != (6, 64) || unsplit != (70, 0) || ticks.Sum() != 2 || ticks.Count(value => value > 0) != 2 || !above || atBoundary || DamageTypeFor(PoisonStatusId) != PoisonDamageType || !IsStatusDamageType(LifestealerDamageType) || IsStatusDamageType((DamageType)1))
                 throw new InvalidOperationException("Player upgrade effect validation failed: " +
-                    $"damage={maximum}, healing={healed}, split={split}, unsplit={unsplit}, above={above}, boundary={atBoundary}.");
+                    $"damage={damaged}, healing={healed}, split={split}, unsplit={unsplit}, above={above}, boundary={atBoundary}.");
         }
         internal static int HealthAfterDamage(int health, int damage, int maximum)
             => Mathf.Clamp(health - Mathf.Abs(damage), 0, maximum);
@@ -300,8 +300,8 @@ namespace GameModeRounds
             // damage over 3 s gives 12 ticks, 6 immediate and 64 deferred; a duration of zero or
             // less keeps all 70 immediate.
             var ticks = Mathf.Max(1, Mathf.CeilToInt(duration / DamageTickInterval));
-            var deferred = Mathf.Max(1, Mathf.CeilToInt(damage / (float)ticks));
-            return (deferred, Mathf.Max(0, damage - deferred));
+            var immediate = Mathf.Max(1, Mathf.CeilToInt(damage / (float)ticks));
+            return (immediate, Mathf.Max(0, damage - immediate));
         }
 
         private static void ApplyDazzle(Player victim, Player attacker)
