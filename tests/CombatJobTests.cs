@@ -25,7 +25,7 @@ internal static class Fight
 
 public class CombatJobTests
 {
-    [Fact] // Job 6: no damage and no input in the countdown, no tutorials or island warning; a dead player gets a trimmed death screen and no respawn.
+    [Fact] // No damage and no input in the countdown, no tutorials or island warning; a dead player gets a trimmed death screen and no respawn.
     public void RoundRules_HoldThroughCountdownAndDeath()
     {
         var output = HostRun.Play("mode rounds\nconnect Bob\nclick READY\nas Bob\nclick READY\nas Host\nframes 10\n" +
@@ -41,7 +41,7 @@ public class CombatJobTests
         Assert.Contains("(dead)", Fight.Line(output, "Bob", 2));
     }
 
-    [Fact] // Job 8: DRAFT countdown, five cards, shared hover seen by the watcher, drafter locked in place, a shot picks a card.
+    [Fact] // DRAFT countdown, five cards, shared hover seen by the watcher, drafter locked in place, a shot picks a card.
     public void UpgradeDraft_DrafterPicksACardByShootingIt()
     {
         var output = Fight.Play("kill Bob\nwait 3.1\nshow\nwait 1\nas Bob\nframes 30\nwalk 1 0\njump\nwait 0.5\nhover 1\nas Host\nwait 1\nshow\n" +
@@ -58,7 +58,7 @@ public class CombatJobTests
         Assert.Contains($"upgrades [{names[3]} x1]", Fight.Line(output, "Bob", 3));
     }
 
-    [Fact] // Job 9: Leech raises max health by 30% and heals the attacker by 75% of the damage dealt.
+    [Fact] // Leech raises max health by 30% and heals the attacker by 75% of the damage dealt.
     public void HealthUpgrades_LeechRaisesMaxHealthAndStealsLife()
     {
         var output = Fight.Play("give Host leech\nhit Bob Host 40\nhit Host Bob 40\nshow\n");
@@ -67,7 +67,7 @@ public class CombatJobTests
         Assert.Contains("health bar: 69%\n", HostRun.After(output, "show"));
     }
 
-    [Fact] // Job 10: a Cold Bullets hit slows the victim's sprint and walk by 70% for 3 s.
+    [Fact] // A Cold Bullets hit slows the victim's sprint and walk by 70% for 3 s.
     public void MovementUpgrades_ColdBulletsSlowTheVictimForAWhile()
     {
         var output = Fight.Play("give Bob cold-bullets\nsprint on\nhit Bob Host 10\nshow\nsprint off\nshow\nwait 3.1\nshow\n");
@@ -76,7 +76,7 @@ public class CombatJobTests
         Assert.Contains("speed 4.00", Fight.Line(output, "Host", 3));
     }
 
-    [Fact] // Job 11: Burst fires two more bullets after the first from a single trigger pull and magazine round.
+    [Fact] // Burst fires two more bullets after the first from a single trigger pull and magazine round.
     public void ProjectileUpgrades_BurstHitsThreeTimesPerShot()
     {
         var output = Fight.Play("give Host burst\naim Bob\nshoot\nwait 0.6\nshow\n");
@@ -84,7 +84,7 @@ public class CombatJobTests
         Assert.Contains("health 25/100", Fight.Line(output, "Bob"));
     }
 
-    [Fact] // Job 12: round and score banner, the enemy's health bar, its size following max health (250) and its aura.
+    [Fact] // Round and score banner, the enemy's health bar, its size following max health (250) and its aura.
     public void Hud_ShowsBannerEnemyBarSizeAndAura()
     {
         var output = HostRun.Play("mode rounds\nconnect Bob\nclick READY\nas Bob\nclick READY\nas Host\nframes 10\n" +
@@ -94,7 +94,7 @@ public class CombatJobTests
         Assert.Contains("[FXCanvas] ROUND 2/5  •  Host: 1   |   Bob: 0", HostRun.After(output, "show", 2));
     }
 
-    [Fact] // Job 13: a dead player's camera follows a living player and a left click moves it to the next one.
+    [Fact] // A dead player's camera follows a living player and a left click moves it to the next one.
     public void Spectating_DeadPlayerCyclesLivingPlayersWithClicks()
     {
         var output = HostRun.Play(Fight.ThreePlaying + "kill Cat\nshow\nmouse\nshow\nmouse\nshow\n");
@@ -103,7 +103,7 @@ public class CombatJobTests
         Assert.Contains("view of Cat: looks at Host", HostRun.After(output, "show", 3));
     }
 
-    [Fact] // Job 14: the journal lists the match's upgrades as cards with stack counts, five per page.
+    [Fact] // The journal lists the match's upgrades as cards with stack counts, five per page.
     public void Journal_ListsUpgradesWithStacksOverPages()
     {
         var output = Fight.Play("give Host leech 2\ngive Host tank\ngive Host huge\ngive Host grow\ngive Host burst\ngive Host chase\n" +

@@ -16,7 +16,7 @@ public class MatchJobTests
         "wait 4\n" + string.Concat(System.Array.ConvertAll(drafters, name => $"as {name}\nframes 30\nhover 0\nshoot\n")) + "as Host\nwait 4.5\n";
 
     [Fact]
-    public void Job01_LoadRegistersTheModeAndItsFortyUpgrades()
+    public void LoadRegistersTheModeAndItsFortyUpgrades()
     {
         var output = Play(Playing + "journal\nshow\n");
         Assert.Contains("Plugin GameMode: Rounds is loaded!", output);
@@ -25,7 +25,7 @@ public class MatchJobTests
     }
 
     [Fact]
-    public void Job02_EveryClientJoinsTheLobbyWithItsSteamName()
+    public void EveryClientJoinsTheLobbyWithItsSteamName()
     {
         var show = After(Play("connect Bob\nmode rounds\nconnect Cid\nas Cid\nshow\n"), "show");
         Assert.Contains("phase: Lobby   acting as: Cid", show);
@@ -34,7 +34,7 @@ public class MatchJobTests
     }
 
     [Fact]
-    public void Job03_LobbyMenuShowsFishyRoundsAndTheHostsSettings()
+    public void LobbyMenuShowsFishyRoundsAndTheHostsSettings()
     {
         var output = Play(Lobby + "show\nclick Weapon >\nclick Rounds >\ntoggle Winner\nclick READY\nshow\nsteam lobby\nclick INVITE\n");
         var before = After(output, "show");
@@ -51,7 +51,7 @@ public class MatchJobTests
     }
 
     [Fact]
-    public void Job04_MenuBoatShowsTheLobbyPlayersNameTags()
+    public void MenuBoatShowsTheLobbyPlayersNameTags()
     {
         var output = Play("mode rounds\nconnect Bob bean\nconnect Cid\nshow\nleave Cid\nshow\n");
         Assert.Contains("boat: SkinPreview Host (regular), Character Bob (bean), Character (1) Cid (regular)\n", After(output, "show"));
@@ -59,7 +59,7 @@ public class MatchJobTests
     }
 
     [Fact]
-    public void Job05_AllReadyLoadsTheArenaGivesTheWeaponAndCountsDown()
+    public void AllReadyLoadsTheArenaGivesTheWeaponAndCountsDown()
     {
         var output = Play(Lobby + "click Weapon >\n" + ReadyAll + "frames 10\nshow\nwait 1\nshow\nwait 1\nshow\nwait 1\nshow\nwait 1\nshow\n"
             + "kill Bob\n" + Draft("Bob") + "show\n");
@@ -78,7 +78,7 @@ public class MatchJobTests
     }
 
     [Fact]
-    public void Job07_LastStandingScoresAndTheResultsCardShowsTheWinner()
+    public void LastStandingScoresAndTheResultsCardShowsTheWinner()
     {
         var output = Play(Lobby + "click Rounds <\nclick Rounds <\ntoggle Winner\n" + ReadyAll + "wait 4.5\nkill Bob\nshow\n"
             + "wait 4\nas Bob\nframes 30\nhover 0\nshoot\nshow\nas Host\nframes 30\nhover 0\nshoot\nwait 4.5\n"
@@ -111,7 +111,7 @@ public class MatchJobTests
     }
 
     [Fact]
-    public void Job15_DrafterLeavingPassesTheTurnAndALoneOneEndsTheMatch()
+    public void DrafterLeavingPassesTheTurnAndALoneOneEndsTheMatch()
     {
         var output = Play(Lobby + "connect Cid\n" + ReadyAll + "as Cid\nclick READY\nas Host\nwait 4.5\nkill Cid\nkill Bob\nwait 4\nframes 30\nshow\n"
             + "leave Bob\nframes 5\nshow\nleave Cid\nframes 5\nshow\n");
@@ -125,7 +125,7 @@ public class MatchJobTests
     }
 
     [Fact]
-    public void Job16_DeselectingTheModeRemovesLobbyHudAndMatchState()
+    public void DeselectingTheModeRemovesLobbyHudAndMatchState()
     {
         var output = Play(Playing + "kill Bob\n" + Draft("Bob") + "give Host leech\nshow\nmode off\nframes 3\nshow\n");
         Assert.Contains("[FXCanvas] ROUND 2/5", After(output, "show"));
@@ -156,7 +156,7 @@ public class MatchJobTests
     }
 
     [Fact]
-    public void Job17_OtherModsRegisterArenasAndRaritiesAndReadTheAcquisitionOrder()
+    public void OtherModsRegisterArenasAndRaritiesAndReadTheAcquisitionOrder()
     {
         GameModeRoundsArenaApi.Register("t1.api-arena", "Api Arena", "missing.bundle", "ApiScene");
         Assert.Contains(GameModeRoundsArenaApi.Arenas, arena => arena.Id == "t1.api-arena" && arena.GameModeId == Plugin.ModeId);
@@ -171,7 +171,7 @@ public class MatchJobTests
     }
 
     [Fact]
-    public void Job18_SpanishLocaleTranslatesTheModesTexts()
+    public void SpanishLocaleTranslatesTheModesTexts()
     {
         var output = Play("locale es\n" + Lobby + "show\nclick LISTO\nas Bob\nclick LISTO\nas Host\nframes 10\nshow\nwait 3.2\nshow\n");
         var lobby = After(output, "show");
