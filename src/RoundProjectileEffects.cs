@@ -106,8 +106,8 @@ internal static class RoundProjectileEffects
                 out var homing))
         {
             flags |= RoundProjectileFlags.Homing;
-            range = (float)homing.GetFloat("homingRange");
-            turn = (float)homing.GetFloat("homingTurnSpeed");
+            range = homing.GetFloat("homingRange");
+            turn = homing.GetFloat("homingTurnSpeed");
         }
         if (WeaponUpgradeEffects.TargetsAfterBounce(weapon))
             flags |= RoundProjectileFlags.TargetAfterBounce;
@@ -120,7 +120,7 @@ internal static class RoundProjectileEffects
             flags |= RoundProjectileFlags.Big;
             // Size compounds per stack, e.g. a multiplier of 1.5 with 2 stacks gives 2.25, kept
             // within 1 to 100.
-            size = Mathf.Clamp(Mathf.Pow((float)big.GetFloat("projectileSizeMultiplier"), big.Stacks), 1f, 100f);
+            size = Mathf.Clamp(Mathf.Pow(big.GetFloat("projectileSizeMultiplier"), big.Stacks), 1f, 100f);
         }
         var bounce = WeaponUpgradeEffects.ProjectileBounces(weapon);
         return new RoundProjectileProfile(flags, size, range, MinimumForwardDot, turn,
