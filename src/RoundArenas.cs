@@ -17,7 +17,6 @@ static class RoundArenas
     static readonly List<Transform> SpawnPoints = new();
     static Action<bool, string> _loaded;
     static GameObject _root;
-    static GameObject _offsetRoot;
 
     internal static void Initialize()
     {
@@ -143,10 +142,9 @@ static class RoundArenas
         GameObject arenaRoot = FindArenaRoot();
         if (!arenaRoot) { error = "Loaded arena does not contain a root named 'GameModeRoundsArena'."; return false; }
 
-        // The offset applies only to a root not moved before, so preparing the same arena twice,
-        // even after the remembered root was cleared, does not move it twice.
-        if (_offsetRoot != arenaRoot) arenaRoot.transform.position += ArenaOffset;
-        _offsetRoot = arenaRoot;
+        // The offset applies only to a root not moved before. The root is remembered even when the
+        // local arena is cleared, so preparing the same arena again does not move it twice.
+        if (_root != arenaRoot) arenaRoot.transform.position += ArenaOffset;
         _root = arenaRoot;
         SpawnPoints.Clear();
 
@@ -197,7 +195,6 @@ static class RoundArenas
 
     static void ClearLocalArena()
     {
-        _root = null;
         SpawnPoints.Clear();
     }
 
